@@ -223,12 +223,12 @@ namespace OBDAFEN.SiemensPlc
 		public vmS7Client()
 		{
 			CpuTypes = new Dictionary<string, CpuType>() {
-			{"S7200SmartS71200", CpuType.S7200 },
-			{"S7200S71200", CpuType.Logo0BA8 },
-			{"S7300", CpuType.S7300 },
-			{"S7200SmartS71200Mini", CpuType.S7400 },
-			{"S7200SmartS71200Standard", CpuType.S71200 },
-			{"S7200SmartS71200NonStandard", CpuType.S71500 }
+			{"S7-200", CpuType.S7200 },
+			{"PG/PC", CpuType.Logo0BA8 },
+			{"S7-300", CpuType.S7300 },
+			{"S7-400", CpuType.S7400 },
+			{"S7-1200", CpuType.S71200 },
+			{"S7-1500", CpuType.S71500 }
 		};
 			editorOpen = false;
 			variables = new Dictionary<string, Variable>();
@@ -445,7 +445,7 @@ namespace OBDAFEN.SiemensPlc
 						var device = kv.Value.Device;
 						if (!deviceAreas.ContainsKey(device))
 							deviceAreas.Add(device, new DataTypeMap(device));
-						var db_servAddr = deviceAreas[device].aw6kArcu1v;
+						var db_servAddr = deviceAreas[device].VarsPerDB;
 						int byteCount = variab.SizeInBytes("");
 						if (defDb != variab.DB)
 							addr_upper = 0;
@@ -453,8 +453,8 @@ namespace OBDAFEN.SiemensPlc
 						{
 							case Variable.DataType.String:
 								// Strings reserve 2 extra bytes for the S7 string header. A string
-								// at 20 with byteCount 8 extends the block end to 30.
-								if (addr_upper < variab.StartAddr + byteCount + 2) addr_upper = variab.StartAddr + byteCount + 2;
+								// at 20 with Size 8 extends the block end to 30.
+								if (addr_upper < variab.StartAddr + variab.Size + 2) addr_upper = variab.StartAddr + variab.Size + 2;
 								if (addr_low > variab.StartAddr) addr_low = variab.StartAddr;
 								break;
 							default:
@@ -494,9 +494,9 @@ namespace OBDAFEN.SiemensPlc
 		private void ReportError(int code)
 		{
 			// Code 0 means success. Only then is the client's execution time appended.
-			this.ErrMsg = this.OSuMkanNoA.ErrorText(code);
+			this.ErrMsg = this.s7Client.ErrorText(code);
 			if (code == 0)
-				ErrMsg += " ExecutionTime " + this.OSuMkanNoA.ExecutionTime.ToString() + "(miliseconds)";
+				ErrMsg += " ExecutionTime " + this.s7Client.ExecutionTime.ToString() + "(miliseconds)";
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -504,8 +504,8 @@ namespace OBDAFEN.SiemensPlc
 		{
 			// A fresh client is created on every connect. The method returns true only when
 			// ConnectTo returns 0.
-			this.OSuMkanNoA = new Sharp7.S7Client();
-			int ret = this.OSuMkanNoA.ConnectTo(this.ipAddress, (int)this.rack, (int)this.slot);
+			this.s7Client = new Sharp7.S7Client();
+			int ret = this.s7Client.ConnectTo(this.ipAddress, (int)this.rack, (int)this.slot);
 			ReportError(ret);
 			return ret == 0;
 		}
@@ -513,11 +513,11 @@ namespace OBDAFEN.SiemensPlc
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private void Disconnect()
 		{
-			if (this.OSuMkanNoA != null)
+			if (this.s7Client != null)
 			{
-				this.OSuMkanNoA.Disconnect();
+				this.s7Client.Disconnect();
 				// The client is cleared so later null checks treat the link as closed.
-				this.OSuMkanNoA = null;
+				this.s7Client = null;
 			}
 		}
 
@@ -533,7 +533,7 @@ namespace OBDAFEN.SiemensPlc
 				S7.Net.VarType tp;
 				foreach (var db_PlcClInDbs in deviceAreas)
 				{
-					var servAddr = db_PlcClInDbs.Value.aw6kArcu1v;
+					var servAddr = db_PlcClInDbs.Value.VarsPerDB;
 					for (int i = 0; i < servAddr.Count; i++)
 					{
 						var AddNstart = servAddr.ElementAt(i).Value;

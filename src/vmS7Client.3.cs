@@ -35,13 +35,13 @@ namespace OBDAFEN.SiemensPlc
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private int GetBlockInfo(int block, int index) {
 			// Always -1 in simulation, since no Sharp7 client is created there.
-			if (OSuMkanNoA == null || !OSuMkanNoA.Connected) return -1;
+			if (s7Client == null || !s7Client.Connected) return -1;
 			byte[] dbBuf = new byte[100];
-			OSuMkanNoA.DBRead(1, 0, 2, dbBuf);
+			s7Client.DBRead(1, 0, 2, dbBuf);
 
 			S7Client.S7BlockInfo bInfo = new S7Client.S7BlockInfo ();
 
-			int Result = OSuMkanNoA.GetAgBlockInfo (block, index, ref bInfo);
+			int Result = s7Client.GetAgBlockInfo (block, index, ref bInfo);
 			ReportError (Result);
 			// Sharp7 returns 0 on success.
 			if (Result == 0) {
@@ -154,8 +154,8 @@ namespace OBDAFEN.SiemensPlc
 
 
 			if (errCode == 0) {
-				if (!Simulate) OSuMkanNoA = new Sharp7.S7Client (plc.TcpClient);
-				else OSuMkanNoA = null;
+				if (!Simulate) s7Client = new Sharp7.S7Client (plc.TcpClient);
+				else s7Client = null;
 				UpdateVariableValidity();
 				// A cancelled token source cannot be reset, so a new one must exist before the
 				// thread starts reading it.
@@ -249,6 +249,7 @@ namespace OBDAFEN.SiemensPlc
 				Size = size,
 				Desc = desc,
 				Priority = cnt +1,
+				IsValid = true,
 			};
 
 			// Names are the dictionary keys. A duplicate leaves the existing entry in place and
@@ -448,34 +449,33 @@ namespace OBDAFEN.SiemensPlc
 		{
 			switch (v.Type) {
 			case Variable.DataType.Bit:
-				// For Bit, Size holds the bit position.
-				int pos = v.Size;
+				int pos = v.BitAddr;
 				v.Value = Sharp7.S7.GetBitAt (buffer, offset, pos).ToString ();
 				break;
 			case Variable.DataType.Int16:
 				v.Value = Sharp7.S7.GetIntAt (buffer, offset).ToString ();
 				for (int o = 1; o < v.Size; o++)
-					v.Value += ("," + Sharp7.S7.GetIntAt (buffer, offset).ToString ());
+					v.Value += ("," + Sharp7.S7.GetIntAt (buffer, offset + o * 2).ToString ());
 				break;
 			case Variable.DataType.UInt16:
 				v.Value = Sharp7.S7.GetUIntAt (buffer, offset).ToString ();
 				for (int o = 1; o < v.Size; o++)
-					v.Value += ("," + Sharp7.S7.GetIntAt (buffer, offset).ToString ());
+					v.Value += ("," + Sharp7.S7.GetUIntAt (buffer, offset + o * 2).ToString ());
 				break;
 			case Variable.DataType.Int32:
 				v.Value = Sharp7.S7.GetDIntAt (buffer, offset).ToString ();
 				for (int o = 1; o < v.Size; o++)
-					v.Value += ("," + Sharp7.S7.GetDIntAt (buffer, offset).ToString ());
+					v.Value += ("," + Sharp7.S7.GetDIntAt (buffer, offset + o * 4).ToString ());
 				break;
 			case Variable.DataType.UInt32:
 				v.Value = Sharp7.S7.GetUDIntAt (buffer, offset).ToString ();
 				for (int o = 1; o < v.Size; o++)
-					v.Value += ("," + Sharp7.S7.GetDIntAt (buffer, offset).ToString ());
+					v.Value += ("," + Sharp7.S7.GetUDIntAt (buffer, offset + o * 4).ToString ());
 				break;
 			case Variable.DataType.Float:
 				v.Value = Sharp7.S7.GetRealAt (buffer, offset).ToString ();
 				for (int o = 1; o < v.Size; o++)
-					v.Value += ("," + Sharp7.S7.GetRealAt (buffer, offset).ToString ());
+					v.Value += ("," + Sharp7.S7.GetRealAt (buffer, offset + o * 4).ToString ());
 				break;
 			case Variable.DataType.String:
 				// On LOGO and S7-200 a string is read as ASCII up to the first zero byte or Size
@@ -593,7 +593,7 @@ namespace OBDAFEN.SiemensPlc
 				notifier.Owner = this;
 				notifier.arrVars = list.ToArray ();
 				list.Clear ();
-				if (dataChanged != null)
+				if (OnDataChanged != null)
 					System.Threading.Tasks.Task.Run(new Action (notifier.RaiseDataChanged));
 			}
 
@@ -617,7 +617,7 @@ namespace OBDAFEN.SiemensPlc
 
 			foreach(var plcComp in deviceAreas)
 			{
-				foreach(var dbl in plcComp.Value.Blocks)
+				foreach(var dbl in plcComp.Value.VarsPerDB)
 				{				
 					try {
 						// Writes are serviced again before every block read, so they are not
@@ -677,7 +677,7 @@ namespace OBDAFEN.SiemensPlc
 									notifier.Parent = refresher;
 									notifier.arrVars = list.ToArray ();
 									list.Clear ();
-									if (dataChanged != null)
+									if (OnDataChanged != null)
 										System.Threading.Tasks.Task.Run(new Action (notifier.RaiseDataChanged));
 								}
 							} catch (Exception ex) {

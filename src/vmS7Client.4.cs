@@ -350,14 +350,18 @@ namespace OBDAFEN.SiemensPlc
                     continue;       // Soll nicht automatisch verbinden
 
                 long retVal; 
-                // A failed ping stops the connection. A successful ping calls Start only while
-                // disconnected, so a live connection is left alone.
+                // A failed ping stops the connection. A successful ping restarts the link only while
+                // disconnected, so a live connection is left alone; a dropped link is stopped first,
+                // since Start does nothing while the previous start is still active.
                 if (!Ping(out retVal))
                     Stop();
                 else
                 {
                     if (!IsConnected)
+                    {
+                        Stop();
                         Start();
+                    }
                 }
             }
             // connectSignal is set once the loop ends after cancellation.

@@ -356,7 +356,7 @@ namespace OBDAFEN.SiemensPlc
                 Variable var = v.Value;
                 // Only 16- and 32-bit integers are converted. Bytes, bits, floats and strings show
                 // their raw text.
-                if (ad9MScisRq) {
+                if (showContentsInHex) {
                     //hex display
                     string valueToShow = var.Value;
                     switch (var.Type) {

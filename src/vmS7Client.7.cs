@@ -199,6 +199,8 @@ namespace OBDAFEN.SiemensPlc
             // Status shown while a connection is pending: the button offers Disconnect.
             actionButton.Text = Properties.Resources.btn_Disconnect;
             ErrMsg = Properties.Resources.connect_pending;
+            // Start has just checked each variable against its DB's size: redraw the validity.
+            RefreshGrid();
             indicatorTab.Refresh();
         }
         #endregion
@@ -534,16 +536,16 @@ namespace OBDAFEN.SiemensPlc
                 string text = Target.Value;
                 // Hex form applies only to 16-bit types (Word, Int) and 32-bit types (DWord,
                 // DInt). Every other type keeps its plain Value text.
-                if (Owner.ad9MScisRq)
+                if (Owner.showContentsInHex)
                 {
                     switch (Target.Type)
                     {
-                        case Variable.DataType.Word:
-                        case Variable.DataType.Int:
+                        case Variable.DataType.UInt16:
+                        case Variable.DataType.Int16:
                             text = vmPubVarFuncs.Int16ToHexString(Target.Value);
                             break;
-                        case Variable.DataType.DWord:
-                        case Variable.DataType.DInt:
+                        case Variable.DataType.UInt32:
+                        case Variable.DataType.Int32:
                             text = vmPubVarFuncs.Int32ToHexString(Target.Value);
                             break;
                     }
@@ -571,7 +573,7 @@ namespace OBDAFEN.SiemensPlc
             internal void RaiseDataChanged()
             {
                 // Hands handlers a copy of arrVars, taken by DataChangedEventArgs.
-                Owner.dataChanged.Invoke(Owner, new DataChangedEventArgs(arrVars));
+                Owner.OnDataChanged.Invoke(Owner, new DataChangedEventArgs(arrVars));
             }
         }
         #endregion
@@ -587,16 +589,16 @@ namespace OBDAFEN.SiemensPlc
             {
                 string shown;
                 // Same formatting rule as CellValueRefresher: hex only for 16-bit and 32-bit
-                // integer types, and only while ad9MScisRq is set.
-                if (!Owner.ad9MScisRq)
+                // integer types, and only while showContentsInHex is set.
+                if (!Owner.showContentsInHex)
                 {
                     shown = Target.Value;
                 }
-                else if (Target.Type == Variable.DataType.Word || Target.Type == Variable.DataType.Int)
+                else if (Target.Type == Variable.DataType.UInt16 || Target.Type == Variable.DataType.Int16)
                 {
                     shown = vmPubVarFuncs.Int16ToHexString(Target.Value);
                 }
-                else if (Target.Type == Variable.DataType.DWord || Target.Type == Variable.DataType.DInt)
+                else if (Target.Type == Variable.DataType.UInt32 || Target.Type == Variable.DataType.Int32)
                 {
                     shown = vmPubVarFuncs.Int32ToHexString(Target.Value);
                 }
@@ -625,9 +627,9 @@ namespace OBDAFEN.SiemensPlc
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal void RaiseDataChanged()
             {
-                // Raises dataChanged on the owner of the parent refresher, with the owner as
+                // Raises OnDataChanged on the owner of the parent refresher, with the owner as
                 // sender.
-                Parent.Owner.dataChanged.Invoke(Parent.Owner, new DataChangedEventArgs(arrVars));
+                Parent.Owner.OnDataChanged.Invoke(Parent.Owner, new DataChangedEventArgs(arrVars));
             }
         }
         #endregion

@@ -18,7 +18,6 @@ using OBDAFEN.PubVarFuncs;
 using Nini.Ini;
 using System.Security.Cryptography;
 using OBDAFEN.License;
-using OBDAFEN.ActivationControl;
 
 namespace OBDAFEN.SiemensPlc {
 	[ProvideToolboxControl("OBDAFEN Controls", false)]
@@ -121,12 +120,12 @@ namespace OBDAFEN.SiemensPlc {
 		}
 
 		System.Windows.Forms.TabPage settingsTab;
-		System.Windows.Forms.GroupBox connectionGroup;
+		System.Windows.Forms.GroupBox plcConfigGroup;
 		System.Windows.Forms.TextBox ipAddressBox;
 		System.Windows.Forms.TextBox rackBox;
 		System.Windows.Forms.Label rackLabel;
 		System.Windows.Forms.TextBox ipTextBox;
-		System.Windows.Forms.Label slotLabel;
+		System.Windows.Forms.Label addressLabel;
 		System.Windows.Forms.Label ipLabel;
 		System.Windows.Forms.GroupBox loggingGroup;
 		System.Windows.Forms.CheckBox logToFileCheck;
@@ -165,7 +164,7 @@ namespace OBDAFEN.SiemensPlc {
 			set {
 				string newValue = value;
 				ipAddress = newValue;
-				if (IsHandleCreated) this.BeginInvoke(new Action(() => { this.ipAddressBox.Text = this.ipAddress; }));
+				if (IsHandleCreated) this.BeginInvoke(new Action(() => { this.ipTextBox.Text = this.ipAddress; }));
 			}
 		}
 
@@ -191,7 +190,7 @@ namespace OBDAFEN.SiemensPlc {
 			set {
 				System.Int16 newValue = value;
 				slot = newValue;
-				if (IsHandleCreated) this.BeginInvoke(new Action(() => { this.ipTextBox.Text = this.slot.ToString(); }));
+				if (IsHandleCreated) this.BeginInvoke(new Action(() => { this.ipAddressBox.Text = this.slot.ToString(); }));
 			}
 		}
 
@@ -207,7 +206,7 @@ namespace OBDAFEN.SiemensPlc {
 				// Values below 20 ms are stored as 20, so setting 5 makes both the getter and the
 				// text box show 20.
 				if ( pollCycleMs < 20 )  pollCycleMs = 20 ;
-				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.intervalBox.Text = this.pollCycleMs.ToString ( ) ; } ) ) ; 
+				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.pingTimeoutBox.Text = this.pollCycleMs.ToString ( ) ; } ) ) ; 
 			}
 		}
 
@@ -246,7 +245,7 @@ namespace OBDAFEN.SiemensPlc {
 			set {
 				bool newValue = value;
 				isPolling = newValue;
-				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.logToFileCheck.Checked = this.isPolling; } ) ) ; 
+				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.enableLogCheck.Checked = this.isPolling; } ) ) ; 
 			}
 		}
 
@@ -259,7 +258,7 @@ namespace OBDAFEN.SiemensPlc {
 			set {
 				bool newValue = value;
 				isCheckingLicense = newValue;
-				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.enableLogCheck.Checked = this.isCheckingLicense; } ) ) ; 
+				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.logToFileCheck.Checked = this.isCheckingLicense; } ) ) ; 
 			}
 		}
 
@@ -272,7 +271,7 @@ namespace OBDAFEN.SiemensPlc {
 			set {
 				string newValue = value;
 				connectionName = newValue;
-				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.logPathLabel.Text = this.connectionName; } ) ) ; 
+				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.intervalBox.Text = this.connectionName; } ) ) ; 
 			}
 		}
 
@@ -407,7 +406,7 @@ namespace OBDAFEN.SiemensPlc {
 			}
 			set {
 				bool visible = value;
-				if ( this.IsHandleCreated ) this.BeginInvoke ( new System.Action ( () => { this.mainTabs.SyncTabPage ( this.aboutTab, visible); } ) ) ; 
+				if ( this.IsHandleCreated ) this.BeginInvoke ( new System.Action ( new AboutPageWriter { Owner = this, value = visible }.UpdateTabVisibility ) ) ; 
 			}
 		}
 

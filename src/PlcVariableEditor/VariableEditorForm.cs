@@ -33,7 +33,7 @@ namespace PlcVariableEditor
         /// </summary>
         public VariableEditorForm(CpuType e, Dictionary<string, OBDAFEN.SiemensPlc.Variable> vars)
         {
-            dataTypeNames = new string[] { "BOOL", "BIT", "BYTE", "INT", "USHORT", "WORD", "UINT", "DWORD" };
+            dataTypeNames = Enum.GetNames(typeof(OBDAFEN.SiemensPlc.Variable.DataType));
             deviceEditor = new SourceGrid.Cells.Editors.ComboBox(typeof(string));
             dataTypeEditor = new SourceGrid.Cells.Editors.ComboBox(typeof(string));
             bitAddrEditor = new SourceGrid.Cells.Editors.ComboBox(typeof(string));
@@ -89,7 +89,7 @@ namespace PlcVariableEditor
                 // of the last variable loaded.
                 switch (variable.Type)
                 {
-                    case OBDAFEN.SiemensPlc.Variable.DataType.Bool:
+                    case OBDAFEN.SiemensPlc.Variable.DataType.Bit:
                         grid[0, 6].Value = "Bit";
                         grid[rows, 6] = new SourceGrid.Cells.Cell(variable.Size, typeof(uint));
                         break;
@@ -312,9 +312,9 @@ namespace PlcVariableEditor
 
                 if (!variables.ContainsKey(name))
                 {
-                    // Fields are joined with ';' in this fixed order: device, DB, start address,
+                    // Fields are joined with ',' in this fixed order: device, DB, start address,
                     // name, data type, bit address, size.
-                    OBDAFEN.SiemensPlc.Variable variable = new OBDAFEN.SiemensPlc.Variable(device + ";" + db + ";" + startAddr + ";" + name + ";" + dataType + ";" + bitAddr + ";" + size);
+                    OBDAFEN.SiemensPlc.Variable variable = new OBDAFEN.SiemensPlc.Variable(device + "," + db + "," + startAddr + "," + name + "," + dataType + "," + bitAddr + "," + size);
                     // Priority is the grid row index, so the first data row gets 1. Rows skipped
                     // above still use up a number.
                     variable.Priority = row;
@@ -523,12 +523,12 @@ namespace PlcVariableEditor
                     form.grid[e.Position.Row, 5].Value = 0;
                     switch (e.Value.ToString())
                     {
-                        case "BOOL":
+                        case "Bit":
                             form.grid[e.Position.Row, 5].Editor.EnableEdit = true;
                             form.grid[e.Position.Row, 6].Value = 1;
                             break;
                         default:
-                            // Non-BOOL types get a new size cell preset to 1, and their bit
+                            // Non-Bit types get a new size cell preset to 1, and their bit
                             // address is not editable.
                             form.grid[e.Position.Row, 6] = new SourceGrid.Cells.Cell(string.Empty, typeof(int));
                             form.grid[e.Position.Row, 6].Value = 1;
