@@ -12,7 +12,8 @@ namespace PlcSim
 {
     public class PlcServer
     {
-        readonly TcpListener listener;
+        readonly IPAddress address;
+        TcpListener listener;
         readonly Dictionary<int, byte[]> blocks = new Dictionary<int, byte[]>();
         readonly List<TcpClient> clients = new List<TcpClient>();
         public readonly Dictionary<int, byte[]> Areas = new Dictionary<int, byte[]>
@@ -24,13 +25,15 @@ namespace PlcSim
         public PlcServer(IPAddress address, IDictionary<int, int> dbSizes)
         {
             foreach (var db in dbSizes) blocks[db.Key] = new byte[db.Value];
-            listener = new TcpListener(address, S7Wire.Port);
+            this.address = address;
         }
 
         public byte[] DB(int number) => blocks[number];
 
         public void Start()
         {
+            listener = new TcpListener(address, S7Wire.Port);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             new Thread(() =>
             {
