@@ -267,7 +267,9 @@ namespace SourceGrid
         {
             base.OnResize(e);
             LayoutChanged();
-            if (AutoStretchColumnsToFitWidth) Columns.StretchToFit();
+            if (!AutoStretchColumnsToFitWidth) return;
+            AutoSizeCells();
+            Columns.StretchToFit();
         }
 
         protected override void OnMouseWheel(MouseEventArgs e)

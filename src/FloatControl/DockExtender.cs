@@ -60,13 +60,13 @@ namespace OBDAFEN.FloatControl
                 };
                 container.Dock = DockStyle.Fill;
                 window.Controls.Add(container);
-                window.FormClosed += (s, e) =>
+                window.FormClosing += (s, e) =>
                 {
                     window = null;
-                    container.Dock = dock;
-                    container.Bounds = bounds;
                     parent.Controls.Add(container);
                     parent.Controls.SetChildIndex(container, index);
+                    container.Dock = dock;
+                    container.Bounds = bounds;
                 };
                 window.Show(host.FindForm());
             }
