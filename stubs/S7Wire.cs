@@ -76,7 +76,15 @@ namespace S7.Net
         public static TcpClient Connect(string ip, int rack, int slot)
         {
             TcpClient c = new TcpClient();
-            if (!c.ConnectAsync(ip, Port).Wait(3000)) { c.Close(); throw new IOException("No answer from " + ip + ":" + Port); }
+            try
+            {
+                if (!c.ConnectAsync(ip, Port).Wait(3000)) throw new IOException("No answer from " + ip + ":" + Port);
+            }
+            catch (AggregateException e)
+            {
+                c.Close();
+                throw new IOException("No PLC at " + ip + ":" + Port + ": " + e.InnerException.Message);
+            }
             NetworkStream s = c.GetStream();
             s.ReadTimeout = 5000;
             Send(s, Cotp(0xE0, 0x0100 | (rack * 0x20 + slot)));
