@@ -80,11 +80,11 @@ namespace S7.Net
                     return System.Text.Encoding.ASCII.GetString(bytes, 0, varCount);
                 case VarType.StringEx:
                     return System.Text.Encoding.ASCII.GetString(bytes, 2, Math.Min(bytes[1], varCount));
-                case VarType.Word: return Many(varCount, 2, i => (ushort)S7Wire.Word(bytes, i));
-                case VarType.Int: return Many(varCount, 2, i => (short)S7Wire.Word(bytes, i));
-                case VarType.DWord: return Many(varCount, 4, i => (uint)DWord(bytes, i));
-                case VarType.DInt: return Many(varCount, 4, i => DWord(bytes, i));
-                case VarType.Real: return Many(varCount, 4, i => BitConverter.ToSingle(BitConverter.GetBytes(DWord(bytes, i)), 0));
+                case VarType.Word: return Many(varCount, 2, i => Sharp7.S7.GetUIntAt(bytes, i));
+                case VarType.Int: return Many(varCount, 2, i => Sharp7.S7.GetIntAt(bytes, i));
+                case VarType.DWord: return Many(varCount, 4, i => Sharp7.S7.GetUDIntAt(bytes, i));
+                case VarType.DInt: return Many(varCount, 4, i => Sharp7.S7.GetDIntAt(bytes, i));
+                case VarType.Real: return Many(varCount, 4, i => Sharp7.S7.GetRealAt(bytes, i));
                 case VarType.Counter: return Many(varCount, 2, i => (ushort)Bcd(S7Wire.Word(bytes, i) & 0xFFF));
                 case VarType.Timer:
                     // S7 timer: time base in bits 12-13 (10 ms, 100 ms, 1 s, 10 s), three BCD digits.
@@ -98,8 +98,6 @@ namespace S7.Net
             T[] r = Enumerable.Range(0, count).Select(i => at(i * size)).ToArray();
             return count == 1 ? (object)r[0] : r;
         }
-
-        static int DWord(byte[] b, int i) => (S7Wire.Word(b, i) << 16) | S7Wire.Word(b, i + 2);
 
         static int Bcd(int v) => (v >> 8) * 100 + ((v >> 4) & 15) * 10 + (v & 15);
     }

@@ -118,12 +118,7 @@ namespace S7.Net
             for (int done = 0; done < count;)
             {
                 int n = Math.Min(MaxChunk, count - done);
-                byte[] data = new byte[write ? n + 4 : 0];
-                if (write)
-                {
-                    data[0] = 0; data[1] = 4; data[2] = (byte)((n * 8) >> 8); data[3] = (byte)(n * 8);
-                    Array.Copy(buffer, done, data, 4, n);
-                }
+                byte[] data = write ? DataItem(0, buffer, done, n) : new byte[0];
                 byte[] r = Exchange(c, Pdu(1, Item(write ? (byte)5 : (byte)4, area, db, start + done, n), data));
                 Split(r, out _, out byte[] rd);
                 if (rd.Length == 0) return 0x8000 | r[14];
@@ -148,6 +143,15 @@ namespace S7.Net
             info = new byte[rd.Length - 4];
             Array.Copy(rd, 4, info, 0, info.Length);
             return 0;
+        }
+
+        // A data item: return code, transport size 4 (length in bits), length, then the bytes.
+        public static byte[] DataItem(byte code, byte[] source, int offset, int count)
+        {
+            byte[] d = new byte[count + 4];
+            d[0] = code; d[1] = 4; d[2] = (byte)((count * 8) >> 8); d[3] = (byte)(count * 8);
+            Array.Copy(source, offset, d, 4, count);
+            return d;
         }
 
         public static int Word(byte[] b, int i) => (b[i] << 8) | b[i + 1];

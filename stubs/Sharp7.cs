@@ -52,7 +52,7 @@ namespace Sharp7
             if (r != 0) return r;
             info.BlkType = b[0]; info.BlkLang = b[1]; info.BlkFlags = b[2];
             info.BlkNumber = S7Wire.Word(b, 3);
-            info.LoadSize = (S7Wire.Word(b, 5) << 16) | S7Wire.Word(b, 7);
+            info.LoadSize = S7.GetDIntAt(b, 5);
             info.MC7Size = S7Wire.Word(b, 9);
             info.LocalData = S7Wire.Word(b, 11);
             info.SBBLength = S7Wire.Word(b, 13);

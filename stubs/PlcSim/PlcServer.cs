@@ -83,10 +83,7 @@ namespace PlcSim
             lock (mem)
             {
                 if (write) { Array.Copy(data, 4, mem, start, count); return S7Wire.Pdu(3, reply, new[] { code }); }
-                byte[] d = new byte[count + 4];
-                d[0] = code; d[1] = 4; d[2] = (byte)((count * 8) >> 8); d[3] = (byte)(count * 8);
-                Array.Copy(mem, start, d, 4, count);
-                return S7Wire.Pdu(3, reply, d);
+                return S7Wire.Pdu(3, reply, S7Wire.DataItem(code, mem, start, count));
             }
         }
 
