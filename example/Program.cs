@@ -1,4 +1,4 @@
-// The example host: a form with one vmS7Client docked, pointed at the PLC address given as the
+// The example host: a form with one vmS7Client at its top, pointed at the PLC address given as the
 // first argument (127.0.0.1 for stubs/PlcSim).
 using System;
 using System.IO;
@@ -12,8 +12,8 @@ static class Program
     static void Main(string[] args)
     {
         Application.EnableVisualStyles();
-        Form form = new Form { Text = "vmS7Client example", ClientSize = new System.Drawing.Size(420, 460) };
-        vmS7Client plc = new vmS7Client { Name = "vmS7Client1", Dock = DockStyle.Fill };
+        Form form = new Form { Text = "vmS7Client example", ClientSize = new System.Drawing.Size(420, 480) };
+        vmS7Client plc = new vmS7Client { Name = "vmS7Client1", Dock = DockStyle.Top };
         form.Controls.Add(plc);
         if (!File.Exists(Path.Combine(Application.StartupPath, plc.Name + "_Settings.ini")))
         {

@@ -352,7 +352,7 @@ namespace OBDAFEN.SiemensPlc {
 			if (vals.Length > 7 && vals[7].Length > 0)
 				Value = vals[7];
 			if (vals.Length > 8 && vals[8].Length > 0)
-				Script = vals[8];
+				Desc = vals[8];
 		}
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public Variable(Variable var) : this() {

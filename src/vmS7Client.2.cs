@@ -150,7 +150,7 @@ namespace OBDAFEN.SiemensPlc
 								// current length), leaving bytecnt - 2 bytes for characters. With
 								// bytecnt 12, the text is cut to 10 characters.
 								if (value.Length > bytecnt - 2) value = value.Substring(0, bytecnt - 2);
-								Sharp7.S7.SetStringAt(bDst, 0, bytecnt, value.ToString());
+								Sharp7.S7.SetStringAt(bDst, 0, v.Size, value.ToString());
 							}
 							else
 							{
@@ -159,6 +159,8 @@ namespace OBDAFEN.SiemensPlc
 							break;
 					}
 				}
+				// Text that does not parse queues nothing.
+				if (!bln) return false;
 				// Reset before queuing, so a signal left over from an earlier cycle cannot satisfy
 				// this wait.
 				pollSignal.Reset();
@@ -167,7 +169,7 @@ namespace OBDAFEN.SiemensPlc
 					writeQueue.Enqueue(new WriteRequest( v, bDst, value ) );
 				}
 				// logLineCount is used as the timeout in milliseconds (1000 by default). On
-				// timeout the request stays queued and the parse result is still returned.
+				// timeout the request stays queued and true is still returned.
 				if (wait && !pollSignal.WaitOne( logLineCount ) )
 				{
 					this.ErrMsg = this.Name + " wait result of write operation timeout.";
@@ -338,6 +340,7 @@ namespace OBDAFEN.SiemensPlc
 				case -1:
 					ErrMsg = "The version of the software is not legal, function will be limited !";
 					licenseCheckDelay = -1800000;
+					activateButton.Text = "Activate Product";
 					break;
 				case 0:
 					licenseCheckDelay = 0;
@@ -383,12 +386,12 @@ namespace OBDAFEN.SiemensPlc
 			head_Row.Font = new System.Drawing.Font(this.variableGrid.Font, System.Drawing.FontStyle.Regular);
 			head_Row.Background = backHeader;
 			head_Row.ForeColor = Color.White;
-			SourceGrid.Cells.ColumnHeader header = new SourceGrid.Cells.ColumnHeader("Name");
+			SourceGrid.Cells.ColumnHeader header = new SourceGrid.Cells.ColumnHeader("Address");
 			header.AutomaticSortEnabled = false;
 			variableGrid[0, 0] = header;
 			variableGrid[0, 0].View = head_Row;
 			variableGrid[0, 0].View.TextAlignment = DevAge.Drawing.ContentAlignment.MiddleCenter;
-			header = new SourceGrid.Cells.ColumnHeader("Address");
+			header = new SourceGrid.Cells.ColumnHeader("Name");
 			header.AutomaticSortEnabled = false;
 			variableGrid[0, 1] = header;
 			variableGrid[0, 1].View = head_Row;

@@ -232,7 +232,7 @@ namespace OBDAFEN.SiemensPlc
 		/// <param name="startaddr">アドレス開始位置</param>
 		/// <param name="name">変数名</param>
 		/// <param name="type">データ型</param>
-		/// <param name="bit">ビット位置(未使用)</param>
+		/// <param name="bit">ビット位置</param>
 		/// <param name="size">サイズ</param>
 		/// <param name="desc">説明</param>
 		/// <returns>登録できた場合 true</returns>
@@ -246,6 +246,7 @@ namespace OBDAFEN.SiemensPlc
 				StartAddr= startaddr,
 				Name = name,
 				Type = type,
+				BitAddr = bit,
 				Size = size,
 				Desc = desc,
 				Priority = cnt +1,
@@ -580,6 +581,9 @@ namespace OBDAFEN.SiemensPlc
 				// Equal source and target means the simulated value did not change.
 				if (refresher.Target.Equals (s)) {										// no change, skip
 				} else {
+					// The variable takes the simulated value, so Get returns it and an equal write is
+					// not raised again.
+					refresher.Target.RawValue = s.RawValue;
 					refresher.Target = s;
 					list.Add (refresher.Target);
 					if (IsHandleCreated && autoConnectEnabled)
@@ -598,6 +602,8 @@ namespace OBDAFEN.SiemensPlc
 			}
 
 			readSignal.Set ();
+			// Ends the wait of a Set that queued a simulated write.
+			pollSignal.Set ();
 			return true;
 		}
 

@@ -150,7 +150,6 @@ namespace OBDAFEN.SiemensPlc
                 }
                 // An unknown CPU name falls back to S7300.
                 cpuType = CpuTypes.ContainsKey(cpuName) ? CpuTypes[cpuName] : CpuType.S7300;
-                RefreshVariableGrid();
                 RefreshControlsFromSettings();
                 // This runs after the settings are applied. A failure to create the folder still
                 // makes the load return false.

@@ -400,6 +400,7 @@ namespace OBDAFEN.SiemensPlc
         private void OnShowHexChanged(object sender, EventArgs e)
         {
             ShowContentsInHex = hexCheckBox.Checked;
+            RefreshGrid();
         }
 
         private void OnShowDetailsChanged(object sender, EventArgs e)
@@ -424,9 +425,10 @@ namespace OBDAFEN.SiemensPlc
         protected override void Dispose(bool disposing)
         {
             if (disposing) {
-                // Communication is stopped before CloseUsbDog and before the base class tears down
-                // child controls. None of this runs on the finalizer path.
-                Stop();
+                // The poll and monitor threads end and communication stops before CloseUsbDog and
+                // before the base class tears down child controls. None of this runs on the
+                // finalizer path.
+                CloseThreads();
                 vmPubVarFuncs.CloseUsbDog();
             }
             if (disposing && (components != null)) {

@@ -645,10 +645,9 @@ namespace OBDAFEN.SiemensPlc
             {
                 ListBox log = Owner.logListBox;
                 log.Items.Add(msg);
-                // Only one item is dropped per added message, so the list never grows beyond
-                // logMaxFiles while the limit is unchanged. After the limit is lowered, it shrinks
-                // by at most one item per message.
-                if (log.Items.Count > Owner.logMaxFiles)
+                // The oldest items are dropped until the list is within logMaxFiles, also after the
+                // limit is lowered.
+                while (log.Items.Count > Owner.logMaxFiles)
                     log.Items.RemoveAt(0);
                 // Scrolls so the newest item sits on the bottom visible line. For example, 50
                 // items with Height 130 and ItemHeight 13 show 10 lines, so TopIndex becomes 40.

@@ -186,7 +186,7 @@ namespace SourceGrid
         public Cell this[int row, int column]
         {
             get => RowList[row].Cells[column];
-            set { RowList[row].Cells[column] = value; Invalidate(); }
+            set { RowList[row].Cells[column] = value; if (value != null) value.Grid = this; Invalidate(); }
         }
 
         internal Rectangle CellArea => new Rectangle(0, 0, ClientSize.Width - (scroll.Visible ? scroll.Width : 0), ClientSize.Height);
@@ -404,7 +404,10 @@ namespace SourceGrid.Cells
             Editor = editor;
         }
 
-        public object Value { get; set; }
+        // A cell placed in a grid repaints that grid when its value changes.
+        internal Grid Grid;
+        object value;
+        public object Value { get => value; set { this.value = value; Grid?.Invalidate(); } }
         public string DisplayText => Value?.ToString() ?? "";
         public string ToolTipText { get; set; }
         public Views.Cell View { get; set; } = new Views.Cell();

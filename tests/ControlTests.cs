@@ -68,15 +68,18 @@ public class ControlTests
     public void LogKeepsItsLimitWritesTheDailyFileAndClears()
     {
         string dir = Path.Combine(Path.GetTempPath(), "vmS7log" + Guid.NewGuid().ToString("N"));
-        vmS7Client c = H.Host(x => { x.EnableLog = true; x.SaveToLogFile = true; x.LogFilePath = dir; x.MaxLogShownLines = 3; });
+        vmS7Client c = H.Host(x => { x.EnableLog = true; x.SaveToLogFile = true; x.LogFilePath = dir; x.MaxLogShownLines = 5; });
         try
         {
             ListBox log = H.F<ListBox>(c, "logListBox");
             for (int i = 0; i < 5; i++) c.ErrMsg = "message " + i;
-            Assert.True(H.Pump(() => log.Items.Count == 3 && log.Items[2].ToString().EndsWith("message 4")));
+            Assert.True(H.Pump(() => log.Items.Count == 5));
+            c.MaxLogShownLines = 3;
+            c.ErrMsg = "message 5";
+            Assert.True(H.Pump(() => log.Items.Count == 3 && log.Items[2].ToString().EndsWith("message 5")));
             Assert.StartsWith(DateTime.Now.ToLongTimeString().Substring(0, 2), H.F<ToolStripStatusLabel>(c, "statusLabel").Text);
             string file = Path.Combine(dir, c.Name + "_Tagging_" + DateTime.Now.ToString("yyyyMMdd") + ".log");
-            Assert.Equal(5, File.ReadAllLines(file).Count(l => l.Contains(" : message ")));
+            Assert.Equal(6, File.ReadAllLines(file).Count(l => l.Contains(" : message ")));
             H.Call(c, "OnClearLogClick", null, EventArgs.Empty);
             Assert.Empty(log.Items);
             c.EnableLog = false;
@@ -151,6 +154,9 @@ public class ControlTests
             Assert.Equal(30, days);
             File.WriteAllText(path, File.ReadAllText(path).Replace(DateTime.Today.ToString("yyyy-MM-dd"), DateTime.Today.AddDays(-31).ToString("yyyy-MM-dd")));
             Assert.Equal(-1, vmPubVarFuncs.IsLegalSoftware(ref days));
+            vmS7Client c = H.Host();
+            try { Assert.Equal("Activate Product", H.F<Button>(c, "activateButton").Text); }
+            finally { H.Close(c); }
             File.WriteAllText(path, "not a licence");
             Assert.Equal(-1, vmPubVarFuncs.IsLegalSoftware(ref days));
             Assert.False(OBDAFEN.ActivationControls.vmLicenseVerification.Activate("ANY-KEY"));
@@ -170,8 +176,8 @@ public class ControlTests
     [Fact]
     public void GridFloatsInItsOwnWindowAndDocksBack()
     {
-        Form host = new Form();
-        Panel grid = new Panel { Dock = DockStyle.Bottom };
+        Form host = new Form { ClientSize = new System.Drawing.Size(420, 460) };
+        Panel grid = new Panel { Bounds = new System.Drawing.Rectangle(4, 100, 299, 270) };
         host.Controls.Add(new Button());
         host.Controls.Add(grid);
         host.Show();
@@ -185,7 +191,7 @@ public class ControlTests
             window.Close();
             H.Pump(() => grid.Parent == host);
             Assert.Same(host, grid.Parent);
-            Assert.Equal(DockStyle.Bottom, grid.Dock);
+            Assert.Equal((DockStyle.None, new System.Drawing.Rectangle(4, 100, 299, 270)), (grid.Dock, grid.Bounds));
         }
         finally { host.Dispose(); }
     }

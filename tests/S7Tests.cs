@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using OBDAFEN.SiemensPlc;
 using Xunit;
@@ -37,7 +38,8 @@ public class S7Tests
         try
         {
             Button action = H.F<Button>(c, "actionButton");
-            while (action.Text != "Stop") H.Call(c, "OnConnectClick", null, EventArgs.Empty);
+            H.Call(c, "OnConnectClick", null, EventArgs.Empty);
+            Assert.Equal("Stop", action.Text);
             Assert.True(c.IsConnected);
             Assert.True(H.Pump(() => changes.Contains("Counts=1,2")));
             Poke(1, 0, 0, 42);
@@ -46,6 +48,8 @@ public class S7Tests
             Assert.Equal("1,2", c.Get("ount"));
             Assert.Equal("", c.Get("Missing"));
             Assert.True(H.Pump(() => "42".Equals(H.F<SourceGrid.Grid>(c, "variableGrid")[1, 2].Value)));
+            H.F<CheckBox>(c, "hexCheckBox").Checked = true;
+            Assert.Equal("002A", H.F<SourceGrid.Grid>(c, "variableGrid")[1, 2].Value);
             H.F<CheckBox>(c, "autoConnectCheckBox").Checked = false;
             Assert.False(c.ShowVariableContent);
             Assert.Equal("", H.F<SourceGrid.Grid>(c, "variableGrid")[1, 2].Value);
@@ -63,9 +67,9 @@ public class S7Tests
         {
             x.CycleTime = 60000;
             x.AddVariable("DataBlock", 1, 20, "Counts", Variable.DataType.UInt16, 0, 2, "");
-            x.AddVariable("DataBlock", 1, 24, "Flag", Variable.DataType.Bit, 0, 1, "");
+            x.AddVariable("DataBlock", 1, 24, "Flag", Variable.DataType.Bit, 3, 1, "");
             x.AddVariable("DataBlock", 1, 26, "Temp", Variable.DataType.Float, 0, 1, "");
-            x.Variables["Flag"].BitAddr = 3;
+            x.AddVariable("DataBlock", 1, 30, "Label", Variable.DataType.String, 0, 8, "");
         });
         try
         {
@@ -76,7 +80,8 @@ public class S7Tests
             Assert.True(c.Set("Flag", "True", true));
             Assert.Equal("True", c.Get("Flag"));
             Assert.True(c.Set("Temp", 1.5f, true));
-            Assert.Equal(new byte[] { 0, 1, 0x9C, 0x40, 8, 0, 0x3F, 0xC0, 0, 0 }, H.Sim.DB(1).Skip(20).Take(10));
+            Assert.True(c.Set("Label", "abc", true));
+            Assert.Equal(new byte[] { 0, 1, 0x9C, 0x40, 8, 0, 0x3F, 0xC0, 0, 0, 8, 3, (byte)'a' }, H.Sim.DB(1).Skip(20).Take(13));
             H.F<TextBox>(c, "valueTextBox").Text = "7,9";
             c._strSelectedVariableName = "Counts";
             H.Call(c, "HandleKeyDown", null, new KeyEventArgs(Keys.Return));
@@ -88,10 +93,20 @@ public class S7Tests
     [Fact]
     public void SetRejectsBadElementsAndUnknownNames()
     {
-        vmS7Client c = H.Host(x => { x.AddVariable("DataBlock", 1, 0, "Speed", Variable.DataType.Int16, 0, 2, ""); });
+        Poke(1, 40, 0, 5, 0, 6);
+        vmS7Client c = Connected(x =>
+        {
+            x.AddVariable("DataBlock", 1, 40, "Speed", Variable.DataType.Int16, 0, 2, "");
+            x.AddVariable("DataBlock", 1, 44, "Level", Variable.DataType.Int16, 0, 1, "");
+        });
         try
         {
-            Assert.False(c.Set("Speed", "1,x"));
+            Assert.True(c.Start());
+            Assert.False(c.Set("Speed", "7,x"));
+            Assert.False(c.Set("Speed", "abc"));
+            // Written only after everything queued before it.
+            Assert.True(c.Set("Level", "3", true));
+            Assert.Equal(new byte[] { 0, 5, 0, 6, 0, 3 }, H.Sim.DB(1).Skip(40).Take(6));
             Assert.False(c.Set("Nope", "1"));
             Assert.Equal("can not find variable name: Nope", c.ErrMsg);
         }
@@ -160,8 +175,14 @@ public class S7Tests
         {
             Assert.True(c.Start());
             Assert.True(c.IsConnected);
-            Assert.True(c.Set("Speed", (short)5));
-            Assert.True(H.Pump(() => changes.Contains("Speed=5") && "5".Equals(H.F<SourceGrid.Grid>(c, "variableGrid")[1, 2].Value)));
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.True(c.Set("Speed", (short)5, true));
+            Assert.True(watch.ElapsedMilliseconds < 900, watch.ElapsedMilliseconds + " ms");
+            Assert.Equal("5", c.Get("Speed"));
+            Assert.True(c.Set("Speed", (short)5, true));
+            Assert.True(c.Set("Speed", (short)6, true));
+            Assert.True(H.Pump(() => changes.Contains("Speed=6") && "6".Equals(H.F<SourceGrid.Grid>(c, "variableGrid")[1, 2].Value)));
+            Assert.Single(changes, "Speed=5");
         }
         finally { H.Close(c); }
     }
@@ -180,6 +201,7 @@ public class S7Tests
     public void LineMonitorBringsTheLinkBack()
     {
         vmS7Client c = Connected(x => { x.AutoRecover = true; x.MonitorInterval = 100; x.AddVariable("DataBlock", 1, 0, "Speed", Variable.DataType.Int16, 0, 1, ""); });
+        Form host = c.FindForm();
         try
         {
             Assert.True(c.Start());
@@ -188,7 +210,12 @@ public class S7Tests
             H.Sim.Start();
             Assert.True(H.Pump(() => c.IsConnected, 15000));
             Assert.True(H.Pump(() => c.Get("Speed") != "", 3000));
+            Thread poll = H.F<Thread>(c, "pollThread"), monitor = H.F<Thread>(c, "monitorThread");
+            host.Dispose();
+            Assert.True(poll.Join(2000) && monitor.Join(2000));
+            H.Pump(() => false, 500);
+            Assert.False(c.IsConnected);
         }
-        finally { H.Close(c); }
+        finally { host.Dispose(); }
     }
 }

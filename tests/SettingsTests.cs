@@ -19,21 +19,28 @@ public class SettingsTests
     public void SavedSettingsLoadIntoASecondControl()
     {
         vmS7Client a = new vmS7Client { Name = "vmS7SettingsA", IpAddr = "127.0.0.5", Rack = 1, Slot = 3, CycleTime = 300, AutoRecover = true, CurCpuType = "S7-400" };
-        a.AddVariable("DataBlock", 1, 2, "Speed", Variable.DataType.Int16, 0, 1, "");
+        a.AddVariable("DataBlock", 1, 2, "Speed", Variable.DataType.Int16, 0, 1, "line speed");
         a.AddVariable("DataBlock", 2, 0, "Flags", Variable.DataType.Bit, 3, 2, "");
         a.AddVariable("Memory", 0, 4, "Marker", Variable.DataType.UInt16, 0, 1, "");
-        a.Variables["Flags"].BitAddr = 3;
         Clean(a.Name);
         try
         {
             a.SaveSettings();
             Assert.Equal(System.IO.File.ReadAllText(File(a.Name, "ini")), System.IO.File.ReadAllText(File(a.Name, "bak")));
-            vmS7Client b = new vmS7Client { Name = a.Name };
-            b.LoadSettings();
-            Assert.Equal(("127.0.0.5", (short)1, (short)3, 300, true, "S7-400"), (b.IpAddr, b.Rack, b.Slot, b.CycleTime, b.AutoRecover, b.CurCpuType));
-            Assert.Equal(new[] { "Speed", "Flags", "Marker" }, b.Variables.Keys);
-            Variable flags = b.Variables["Flags"];
-            Assert.Equal(("DataBlock", 2, Variable.DataType.Bit, (byte)3, 2, 2), (flags.Device, flags.DB, flags.Type, flags.BitAddr, flags.Size, flags.Priority));
+            // Loaded before the form shows, as the example does, then reloaded while it shows.
+            vmS7Client b = H.Host(x => { x.Name = a.Name; x.LoadSettings(); });
+            try
+            {
+                b.LoadSettings();
+                H.Pump(() => false, 300);
+                Assert.Equal(4, H.F<SourceGrid.Grid>(b, "variableGrid").RowsCount);
+                Assert.Equal(("127.0.0.5", (short)1, (short)3, 300, true, "S7-400"), (b.IpAddr, b.Rack, b.Slot, b.CycleTime, b.AutoRecover, b.CurCpuType));
+                Assert.Equal(new[] { "Speed", "Flags", "Marker" }, b.Variables.Keys);
+                Assert.Equal("line speed", b.Variables["Speed"].Desc);
+                Variable flags = b.Variables["Flags"];
+                Assert.Equal(("DataBlock", 2, Variable.DataType.Bit, (byte)3, 2, 2), (flags.Device, flags.DB, flags.Type, flags.BitAddr, flags.Size, flags.Priority));
+            }
+            finally { H.Close(b); }
         }
         finally { Clean(a.Name); }
     }

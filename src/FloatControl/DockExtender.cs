@@ -62,11 +62,14 @@ namespace OBDAFEN.FloatControl
                 window.Controls.Add(container);
                 window.FormClosing += (s, e) =>
                 {
+                    // The window stops laying out, so the container's former bounds reach its
+                    // native window before its dock and parent come back.
+                    window.SuspendLayout();
                     window = null;
+                    container.Bounds = bounds;
+                    container.Dock = dock;
                     parent.Controls.Add(container);
                     parent.Controls.SetChildIndex(container, index);
-                    container.Dock = dock;
-                    container.Bounds = bounds;
                 };
                 window.Show(host.FindForm());
             }

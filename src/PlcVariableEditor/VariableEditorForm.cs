@@ -46,9 +46,9 @@ namespace PlcVariableEditor
             // set there.
             SetDirty(false);
 
-            // Replaces the empty dictionary created above with the caller's instance, so edits are
-            // made to that instance.
-            variables = vars;
+            // Edits are made to a copy of the caller's variables, so a cancelled dialog leaves the
+            // caller's instance as it was.
+            variables = new Dictionary<string, OBDAFEN.SiemensPlc.Variable>(vars);
             cpuType = e;
 
             numericEditor.MinimumValue = 0;
@@ -179,7 +179,7 @@ namespace PlcVariableEditor
             dataTypeEditor.EditableMode = SourceGrid.EditableMode.Focus | SourceGrid.EditableMode.DoubleClick | SourceGrid.EditableMode.AnyKey | SourceGrid.EditableMode.F2Key;
             ((System.Windows.Forms.ComboBox)dataTypeEditor.Control).DropDownStyle = ComboBoxStyle.DropDownList;
 
-            bitAddrEditor.StandardValues = new string[] { "NULL", "0", "1", "2", "3", "4", "5", "6" };
+            bitAddrEditor.StandardValues = new string[] { "NULL", "0", "1", "2", "3", "4", "5", "6", "7" };
             bitAddrEditor.EditableMode = SourceGrid.EditableMode.Focus | SourceGrid.EditableMode.DoubleClick | SourceGrid.EditableMode.AnyKey | SourceGrid.EditableMode.F2Key;
             ((System.Windows.Forms.ComboBox)bitAddrEditor.Control).DropDownStyle = ComboBoxStyle.DropDownList;
 
@@ -315,9 +315,9 @@ namespace PlcVariableEditor
                     // Fields are joined with ',' in this fixed order: device, DB, start address,
                     // name, data type, bit address, size.
                     OBDAFEN.SiemensPlc.Variable variable = new OBDAFEN.SiemensPlc.Variable(device + "," + db + "," + startAddr + "," + name + "," + dataType + "," + bitAddr + "," + size);
-                    // Priority is the grid row index, so the first data row gets 1. Rows skipped
-                    // above still use up a number.
-                    variable.Priority = row;
+                    // Priority follows the order of the saved variables from 1, as the control's
+                    // grid lists them.
+                    variable.Priority = variables.Count + 1;
                     variables.Add(name, variable);
                     row++;
                 }
@@ -532,6 +532,9 @@ namespace PlcVariableEditor
                             // address is not editable.
                             form.grid[e.Position.Row, 6] = new SourceGrid.Cells.Cell(string.Empty, typeof(int));
                             form.grid[e.Position.Row, 6].Value = 1;
+                            // The row gets a bit address cell of its own, so locking it leaves the
+                            // other rows' bit addresses editable.
+                            form.grid[e.Position.Row, 5] = new SourceGrid.Cells.Cell(0, typeof(int));
                             form.grid[e.Position.Row, 5].Editor.EnableEdit = false;
                             break;
                     }
