@@ -206,8 +206,9 @@ namespace OBDAFEN.SiemensPlc
 		{
 			if (pollThread != null && pollThread.IsAlive) {
 				pollCancellation.Cancel ();                    // stop_thread
-				// Waits with no timeout.
-				connectSignal.WaitOne ();
+				// Waits with no timeout, except on the poll thread itself (Application.Exit at the
+				// end of an expired trial disposes the forms there); that loop ends on its next tick.
+				if (Thread.CurrentThread != pollThread) connectSignal.WaitOne ();
 			}
 
 			if (monitorThread != null && monitorThread.IsAlive) {

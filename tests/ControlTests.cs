@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using OBDAFEN.FloatControl;
 using OBDAFEN.PubVarFuncs;
@@ -154,9 +155,20 @@ public class ControlTests
             Assert.Equal(30, days);
             File.WriteAllText(path, File.ReadAllText(path).Replace(DateTime.Today.ToString("yyyy-MM-dd"), DateTime.Today.AddDays(-31).ToString("yyyy-MM-dd")));
             Assert.Equal(-1, vmPubVarFuncs.IsLegalSoftware(ref days));
-            vmS7Client c = H.Host();
-            try { Assert.Equal("Activate Product", H.F<Button>(c, "activateButton").Text); }
-            finally { H.Close(c); }
+            var sim = H.Sim;
+            vmS7Client c = H.Host(x => x.IpAddr = "127.0.0.1");
+            Form host = c.FindForm();
+            try
+            {
+                Assert.Equal("Activate Product", H.F<Button>(c, "activateButton").Text);
+                Assert.True(c.Start());
+                System.Threading.Thread poll = H.F<System.Threading.Thread>(c, "pollThread"), monitor = H.F<System.Threading.Thread>(c, "monitorThread");
+                // The 30-minute countdown, shortened to a few ticks: when it runs out the host's form closes.
+                c.GetType().GetField("licenseCheckDelay", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(c, -100);
+                Assert.True(H.Pump(() => host.IsDisposed, 5000));
+                Assert.True(poll.Join(2000) && monitor.Join(2000));
+            }
+            finally { host.Dispose(); }
             File.WriteAllText(path, "not a licence");
             Assert.Equal(-1, vmPubVarFuncs.IsLegalSoftware(ref days));
             Assert.False(OBDAFEN.ActivationControls.vmLicenseVerification.Activate("ANY-KEY"));
