@@ -425,9 +425,9 @@ namespace OBDAFEN.SiemensPlc
         protected override void Dispose(bool disposing)
         {
             if (disposing) {
-                // The poll and monitor threads end and communication stops before CloseUsbDog and
-                // before the base class tears down child controls. None of this runs on the
-                // finalizer path.
+                // The poll and monitor threads end (a poll thread that disposes the control itself
+                // ends on its next tick) and communication stops before CloseUsbDog and before the
+                // base class tears down child controls. None of this runs on the finalizer path.
                 CloseThreads();
                 vmPubVarFuncs.CloseUsbDog();
             }
