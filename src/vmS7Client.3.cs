@@ -206,8 +206,9 @@ namespace OBDAFEN.SiemensPlc
 		{
 			if (pollThread != null && pollThread.IsAlive) {
 				pollCancellation.Cancel ();                    // stop_thread
-				// Waits with no timeout, except on the poll thread itself (Application.Exit at the
-				// end of an expired trial disposes the forms there); that loop ends on its next tick.
+				// Waits with no timeout, except on the poll thread itself (at the end of an expired
+				// trial on a control without a handle, Application.Exit disposes the forms there);
+				// that loop ends on its next tick.
 				if (Thread.CurrentThread != pollThread) connectSignal.WaitOne ();
 			}
 
@@ -523,7 +524,10 @@ namespace OBDAFEN.SiemensPlc
 						licenseCheckDelay += 20;
 						if (!(licenseCheckDelay < 0)) {
 							ErrMsg = this.Name + ", Network Error, ShutDown.";
-							System.Windows.Forms.Application.Exit();
+							// Application.Exit closes the forms, so it runs on the UI thread once the control
+							// has a handle.
+							if (IsHandleCreated) BeginInvoke(new Action(System.Windows.Forms.Application.Exit));
+							else System.Windows.Forms.Application.Exit();
 						}
 					}
 
