@@ -204,7 +204,8 @@ namespace OBDAFEN.SiemensPlc {
 					}
 				} catch (Exception e) {
 					Console.WriteLine(e.StackTrace);
-					Console.WriteLine(ToString());
+					// Not ToString, which reads Value again and would throw here once more.
+					Console.WriteLine(Name + "," + Type);
 				}
 				return (r.Length > 0) ? r.Substring(1) : "";
 			}
@@ -436,6 +437,18 @@ namespace OBDAFEN.SiemensPlc {
 						}
 					}
 					r = bs;
+					break;
+				case DataType.Byte:
+					vs = v.Split ( ',' );
+					var dtb = new byte[vs.Length];
+					for (int i = 0; i < vs.Length; i++)
+						if (byte.TryParse ( vs[i], out byte _dt ))
+							dtb[i] = _dt;
+						else {
+							ErrMsg = "Illegal Byte " + v;
+							break;
+						}
+					r = dtb;
 					break;
 				case DataType.Int16:
 					vs = v.Split ( ',' );

@@ -430,15 +430,15 @@ namespace OBDAFEN.SiemensPlc
 			DataBlock engin = new DataBlock(0);
 			// -1 never matches a DB number, so the first variable always opens a block.
 			int defDb = -1;
-			// This starts at the top of a 16-bit address space, so the first StartAddr seen
-			// becomes the lower bound.
+			// This starts at the top of a 16-bit address space, so the first StartAddr seen in a
+			// block becomes its lower bound.
 			int addr_low = (64 * 1024 - 1);
 			int addr_upper = 0;
 			lock (deviceAreas)
 			{
 				deviceAreas.Clear();
 				// Sorting by Device, then DB, keeps variables of the same block adjacent. A new
-				// DataBlock is then opened only when the DB number changes.
+				// DataBlock is then opened only when the device or the DB number changes.
 				var leastToFurthest = variables.OrderBy(kv => kv.Value.Device).ThenBy(kv => kv.Value.DB).ToDictionary(kv => kv.Key, kv => kv.Value);
 				try
 				{
@@ -447,11 +447,19 @@ namespace OBDAFEN.SiemensPlc
 						var variab = kv.Value;
 						var device = kv.Value.Device;
 						if (!deviceAreas.ContainsKey(device))
+						{
 							deviceAreas.Add(device, new DataTypeMap(device));
+							// A new device opens its own block, also at the DB number the last
+							// device ended on.
+							defDb = -1;
+						}
 						var db_servAddr = deviceAreas[device].VarsPerDB;
 						int byteCount = variab.SizeInBytes("");
 						if (defDb != variab.DB)
+						{
 							addr_upper = 0;
+							addr_low = (64 * 1024 - 1);
+						}
 						switch (kv.Value.Type)
 						{
 							case Variable.DataType.String:

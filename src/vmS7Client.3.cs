@@ -276,12 +276,14 @@ namespace OBDAFEN.SiemensPlc
 			editorOpen = true;
 			PlcVariableEditor.VariableEditorForm f = new PlcVariableEditor.VariableEditorForm(cpuType, variables);
 			if ( f.ShowDialog () == System.Windows.Forms.DialogResult.Cancel) {
+				f.Dispose ();
 				editorOpen = false;
 				return;
 			}
 
 			// The editor's result replaces the whole dictionary, so the grid is rebuilt.
 			variables = f.GetVariables();
+			f.Dispose ();
 			RefreshVariableGrid();
 			editorOpen = false;
 		}
@@ -332,8 +334,8 @@ namespace OBDAFEN.SiemensPlc
 		/// バイト列を16進ダンプ形式に整形します。
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void FormatHexDump (byte[] r, int n) {
-			if (r == null ) return;
+		private string FormatHexDump (byte[] r, int n) {
+			if (r == null ) return "";
 			int wid = n;
 			int dmp = 16;
 			char[] hex = "0123456789ABCDEF".ToCharArray();
@@ -381,6 +383,7 @@ namespace OBDAFEN.SiemensPlc
 				}
 				sb.Append(buf);
 			}
+			return sb.ToString ();
 		}
 
 		/// <summary>
@@ -420,6 +423,10 @@ namespace OBDAFEN.SiemensPlc
 								// is then parsed from the written payload.
 								if (tmp.Payload.SequenceEqual (v.RawBytes)) {
 									tmp.SourceVariable = ParseValue(tmp.SourceVariable, ref tmp.Payload, 0);
+									// The poll finds no change against the parsed value, so its cell is
+									// redrawn here.
+									if (IsHandleCreated && autoConnectEnabled)
+										BeginInvoke (new Action (new CellDisplayRefresher { Owner = this, Target = v }.RefreshCell));
 									result = true;
 									break;
 								}
@@ -576,6 +583,8 @@ namespace OBDAFEN.SiemensPlc
 		private bool ProcessSimulatedUpdates() {
 			List<Variable> list = new List<Variable> (100);
 
+			// Set enqueues from other threads under the same lock.
+			lock (writeQueue)
 			while (writeQueue.Count () > 0) {
 				CellValueRefresher refresher = new CellValueRefresher ();
 				refresher.Owner = this;
@@ -726,7 +735,7 @@ namespace OBDAFEN.SiemensPlc
 			brush.CenterPoint = new PointF(rect.Left + rect.Width / 2, rect.Top + rect.Height / 2);
 			e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
 			e.Graphics.FillEllipse(brush, rect);
-			e.Graphics.DrawEllipse(new Pen(Color.DarkGray), rect);
+			e.Graphics.DrawEllipse(Pens.DarkGray, rect);
 			path.Dispose();
 			brush.Dispose();
 		}
@@ -736,8 +745,8 @@ namespace OBDAFEN.SiemensPlc
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnValueTextChanged(object sender, EventArgs e) {
-			// Every text change is written at once. An empty box or no selected variable writes
-			// nothing.
+			// Called by the Set button and by Enter in the box. An empty box or no selected variable
+			// writes nothing.
 			if (string.IsNullOrEmpty(_strSelectedVariableName) || string.IsNullOrEmpty(valueTextBox.Text)) return;
 			Set(_strSelectedVariableName, valueTextBox.Text, true);
 		}

@@ -280,30 +280,31 @@ namespace OBDAFEN.SiemensPlc
             if (closeButtonBounds.Contains(mouseLocation))
             {
                 if (buttonInset == 0)
-                    e.Graphics.FillRectangle(new SolidBrush(Color.Green), closeButtonBounds);
+                    e.Graphics.FillRectangle(Brushes.Green, closeButtonBounds);
                 else
                 {
                     Rectangle rect = closeButtonBounds;
                     // Shrinking 3 px top and bottom turns the 10×10 square into a 10×4 bar while
                     // buttonInset is nonzero.
                     rect.Inflate(0, -3);
-                    e.Graphics.FillRectangle(new SolidBrush(Color.Green), rect);
+                    e.Graphics.FillRectangle(Brushes.Green, rect);
                 }
             }
             else
             {
                 if (buttonInset == 0)
-                    e.Graphics.FillRectangle(new SolidBrush(Color.DarkGoldenrod), closeButtonBounds);
+                    e.Graphics.FillRectangle(Brushes.DarkGoldenrod, closeButtonBounds);
                 else
                 {
                     Rectangle rect = closeButtonBounds;
                     rect.Inflate(0, -3);
-                    e.Graphics.FillRectangle(new SolidBrush(Color.DarkGoldenrod), rect);
+                    e.Graphics.FillRectangle(Brushes.DarkGoldenrod, rect);
                 }
             }
-            Rectangle ControlBorder = new Rectangle(this.Location, this.Size);
+            // The border is drawn in the control's own client coordinates.
+            Rectangle ControlBorder = new Rectangle(Point.Empty, this.Size);
             ControlBorder.Inflate(-1, -1);
-            e.Graphics.DrawRectangle(new Pen(Color.LightBlue), ControlBorder);
+            e.Graphics.DrawRectangle(Pens.LightBlue, ControlBorder);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -402,9 +403,9 @@ namespace OBDAFEN.SiemensPlc
                 try
                 {
                     // true opens in append mode, creating the file when missing.
-                    System.IO.StreamWriter sw = new System.IO.StreamWriter(fileName, true);
-                    sw.WriteLine(msg);
-                    sw.Close();
+                    // The writer is closed also when the write throws.
+                    using (System.IO.StreamWriter sw = new System.IO.StreamWriter(fileName, true))
+                        sw.WriteLine(msg);
                 }
                 catch (Exception e)
                 {
@@ -434,6 +435,8 @@ namespace OBDAFEN.SiemensPlc
         [MethodImpl(MethodImplOptions.NoInlining)]
         void OnBrowseFileClick(object sender, EventArgs e)
         {
+            // The dialog of the last click (or of InitializeComponent) is released first.
+            fileDialog.Dispose();
             fileDialog = new OpenFileDialog();
             fileDialog.InitialDirectory = intervalBox.Text;
             fileDialog.RestoreDirectory = true;

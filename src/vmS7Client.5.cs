@@ -301,9 +301,9 @@ namespace OBDAFEN.SiemensPlc
             // Blue while the pointer is over the box, otherwise goldenrod. mouseLocation is
             // updated by the move and leave handlers.
             if (collapsedBounds.Contains(mouseLocation))
-                pt = new Pen(Color.Blue);
+                pt = Pens.Blue;
             else
-                pt = new Pen(Color.Goldenrod);
+                pt = Pens.Goldenrod;
             Point leftTop = rt.Location;
             // This point is the bottom-left corner. Together with the top-left and centre it draws
             // one ">" chevron. Example: a 20×10 box gives lines (0,0)-(10,5) and (0,10)-(10,5),
@@ -324,7 +324,8 @@ namespace OBDAFEN.SiemensPlc
         private void FloatOnClick(object sender, MouseEventArgs e)
         {
             if (collapsedBounds.Contains(e.Location)) {
-                Rectangle rt = new Rectangle(this.Location, this.Size);
+                // In the control's own client coordinates, which RectangleToScreen expects.
+                Rectangle rt = new Rectangle(Point.Empty, this.Size);
                 // The floating window sits to the right of the control, twice its width and the
                 // same height.
                 rt = new Rectangle(rt.Right, rt.Top, rt.Width * 2, rt.Height);

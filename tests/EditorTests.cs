@@ -20,9 +20,10 @@ public class EditorTests
             Grid grid = H.F<Grid>(form, "grid");
             Assert.Equal("Int16", grid[1, 4].DisplayText);
             Assert.Contains("Int16", ((SourceGrid.Cells.Editors.ComboBox)grid[1, 4].Editor).StandardValues);
-            // Row 2 stays empty and is skipped on Save.
+            // Row 2 stays empty, its DB cell emptied to null, and is skipped on Save.
             H.Call(form, "AddRowButtonClick", null, EventArgs.Empty);
             H.Call(form, "AddRowButtonClick", null, EventArgs.Empty);
+            grid[2, 1].Value = null;
             object[] row = { "DataBlock", 2, 4, "Speed", "UInt16", "0", 3 };
             for (int c = 0; c < row.Length; c++) grid[3, c].Value = row[c];
             // A duplicate name: the message box is answered, then the user cancels.

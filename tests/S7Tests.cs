@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -66,6 +67,7 @@ public class S7Tests
         vmS7Client c = Connected(x =>
         {
             x.CycleTime = 60000;
+            x.ShowVariableContent = true;
             x.AddVariable("DataBlock", 1, 20, "Counts", Variable.DataType.UInt16, 0, 2, "");
             x.AddVariable("DataBlock", 1, 24, "Flag", Variable.DataType.Bit, 3, 1, "");
             x.AddVariable("DataBlock", 1, 26, "Temp", Variable.DataType.Float, 0, 1, "");
@@ -77,6 +79,7 @@ public class S7Tests
             Assert.True(c.Start());
             Assert.True(c.Set("Counts", "1,40000", true));
             Assert.Equal("1,40000", c.Get("Counts"));
+            Assert.True(H.Pump(() => "1,40000".Equals(H.F<SourceGrid.Grid>(c, "variableGrid")[1, 2].Value)));
             Assert.True(c.Set("Flag", "True", true));
             Assert.Equal("True", c.Get("Flag"));
             Assert.True(c.Set("Temp", 1.5f, true));
@@ -86,6 +89,10 @@ public class S7Tests
             c._strSelectedVariableName = "Counts";
             H.Call(c, "HandleKeyDown", null, new KeyEventArgs(Keys.Return));
             Assert.Equal(new byte[] { 0, 7, 0, 9 }, H.Sim.DB(1).Skip(20).Take(4));
+            Assert.True(H.Pump(() => "7,9".Equals(H.F<SourceGrid.Grid>(c, "variableGrid")[1, 2].Value)));
+            // A value that no longer fits its type reads as empty.
+            c.Variables["Counts"].Type = Variable.DataType.UInt32;
+            Assert.Equal("", c.Get("Counts"));
         }
         finally { H.Close(c); }
     }
@@ -141,9 +148,16 @@ public class S7Tests
         c.AddVariable("DataBlock", 1, 20, "Total", Variable.DataType.Int32, 0, 1, "");
         c.AddVariable("DataBlock", 1, 10, "Speed", Variable.DataType.Int16, 0, 1, "");
         c.AddVariable("DataBlock", 1, 30, "Text", Variable.DataType.String, 0, 8, "");
+        c.AddVariable("DataBlock", 2, 40, "Level", Variable.DataType.Int16, 0, 1, "");
+        c.AddVariable("Input", 0, 0, "Switch", Variable.DataType.Byte, 0, 1, "");
+        c.AddVariable("Memory", 0, 4, "Marker", Variable.DataType.Int16, 0, 1, "");
         H.Call(c, "RebuildDeviceGroups");
-        object block = H.F<IDictionary>(H.F<IDictionary>(c, "deviceAreas")["DataBlock"], "VarsPerDB")[1];
-        Assert.Equal((10, 30, 3), (H.F<int>(block, "Offset"), H.F<int>(block, "Length"), H.F<IList>(block, "Variables2").Count));
+        Func<string, int, object> block = (device, db) => H.F<IDictionary>(H.F<IDictionary>(c, "deviceAreas")[device], "VarsPerDB")[db];
+        Assert.Equal((10, 30, 3), (H.F<int>(block("DataBlock", 1), "Offset"), H.F<int>(block("DataBlock", 1), "Length"), H.F<IList>(block("DataBlock", 1), "Variables2").Count));
+        // Each DB and each device has a block of its own, from its own lowest start.
+        Assert.Equal((40, 2), (H.F<int>(block("DataBlock", 2), "Offset"), H.F<int>(block("DataBlock", 2), "Length")));
+        Assert.Equal((0, 1), (H.F<int>(block("Input", 0), "Offset"), H.F<int>(block("Input", 0), "Length")));
+        Assert.Equal((4, 2, "Marker"), (H.F<int>(block("Memory", 0), "Offset"), H.F<int>(block("Memory", 0), "Length"), H.F<IList<Variable>>(block("Memory", 0), "Variables2").Single().Name));
     }
 
     [Fact]
@@ -169,11 +183,14 @@ public class S7Tests
         {
             x.IpAddr = "127.0.0.2"; x.CycleTime = 20; x.Simulate = true; x.ShowVariableContent = true;
             x.AddVariable("DataBlock", 1, 0, "Speed", Variable.DataType.Int16, 0, 1, "");
+            x.AddVariable("DataBlock", 1, 2, "Mode", Variable.DataType.Byte, 0, 1, "");
             x.OnDataChanged += (s, e) => { foreach (var v in e.ChangedVariables) changes.Enqueue(v.Name + "=" + v.Value); };
         });
         try
         {
             Assert.True(c.Start());
+            Assert.True(c.Set("Mode", "7", true));
+            Assert.Equal("7", c.Get("Mode"));
             Assert.True(c.IsConnected);
             var watch = System.Diagnostics.Stopwatch.StartNew();
             Assert.True(c.Set("Speed", (short)5, true));

@@ -288,8 +288,8 @@ namespace PlcVariableEditor
             int row = 1;
             while (row < grid.RowsCount)
             {
-                if (grid[row, 0].Value == null || grid[row, 1] == null
-                    || grid[row, 2] == null)
+                if (grid[row, 0].Value == null || grid[row, 1].Value == null
+                    || grid[row, 2].Value == null)
                 {
                     row++;
                     continue;
