@@ -10,8 +10,20 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+namespace System.Runtime.CompilerServices
+{
+    // net48 lacks the attribute; the compiler only needs its name.
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute { }
+}
+
 static class H
 {
+    // A control made on a test's pool thread would otherwise put a Windows Forms context in place of
+    // xunit's, and xunit's next continuation, posted to a thread that never pumps again, hangs the run.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void KeepXunitContext() => WindowsFormsSynchronizationContext.AutoInstall = false;
+
     const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
 
     public static T F<T>(object o, string field) => (T)o.GetType().GetField(field, Any).GetValue(o);
