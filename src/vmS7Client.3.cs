@@ -204,7 +204,9 @@ namespace OBDAFEN.SiemensPlc
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void CloseThreads()
 		{
-			if (pollThread != null && pollThread.IsAlive) {
+			// A loop that Stop has cancelled already gave its signal to Stop, so it is not waited
+			// for again, even while its thread is still exiting.
+			if (pollThread != null && pollThread.IsAlive && !pollCancellation.IsCancellationRequested) {
 				pollCancellation.Cancel ();                    // stop_thread
 				// Waits with no timeout, except on the poll thread itself (at the end of an expired
 				// trial on a control without a handle, Application.Exit disposes the forms there);
