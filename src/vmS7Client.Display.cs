@@ -288,7 +288,7 @@ namespace OBDAFEN.SiemensPlc
         {
             // Enter commits through the same path as a text change. Other keys are ignored here.
             if (e.KeyCode == Keys.Return) {
-                OnValueTextChanged(sender, e);
+                OnSetValueClick(sender, e);
                 return;
             }
         }
@@ -296,11 +296,11 @@ namespace OBDAFEN.SiemensPlc
         private void OnCanvasPaint(object sender, PaintEventArgs e)
         {
             //画活跃图
-            Rectangle rt = collapsedBounds;
+            Rectangle rt = floatButtonBounds;
             Pen pt = null;
             // Blue while the pointer is over the box, otherwise goldenrod. mouseLocation is
             // updated by the move and leave handlers.
-            if (collapsedBounds.Contains(mouseLocation))
+            if (floatButtonBounds.Contains(mouseLocation))
                 pt = Pens.Blue;
             else
                 pt = Pens.Goldenrod;
@@ -323,7 +323,7 @@ namespace OBDAFEN.SiemensPlc
 
         private void FloatOnClick(object sender, MouseEventArgs e)
         {
-            if (collapsedBounds.Contains(e.Location)) {
+            if (floatButtonBounds.Contains(e.Location)) {
                 // In the control's own client coordinates, which RectangleToScreen expects.
                 Rectangle rt = new Rectangle(Point.Empty, this.Size);
                 // The floating window sits to the right of the control, twice its width and the
@@ -339,7 +339,7 @@ namespace OBDAFEN.SiemensPlc
         {
             mouseLocation = e.Location;
             // Repaints only the chevron area, so hovering does not redraw the whole panel.
-            bottomPanel.Invalidate(collapsedBounds, true);
+            bottomPanel.Invalidate(floatButtonBounds, true);
         }
 
         private void OnCanvasMouseLeave(object sender, EventArgs e)
@@ -347,7 +347,7 @@ namespace OBDAFEN.SiemensPlc
             // Resets the stored point so the hover test fails and the box repaints in the idle
             // colour.
             mouseLocation = new Point(-1, -1);
-            bottomPanel.Invalidate(collapsedBounds, true);
+            bottomPanel.Invalidate(floatButtonBounds, true);
         }
 
         //变量结果显示
@@ -375,12 +375,12 @@ namespace OBDAFEN.SiemensPlc
                     if (var.Priority < variableGrid.Rows.Count) {
                         // With values hidden the cell is blanked, but the tooltip below still
                         // carries the value.
-                        variableGrid[var.Priority, 2].Value = autoConnectEnabled ? valueToShow : "";
+                        variableGrid[var.Priority, 2].Value = showVariableContent ? valueToShow : "";
                         variableGrid[var.Priority, 2].ToolTipText = valueToShow;
                     }
                 } else {
                     if (var.Priority < variableGrid.Rows.Count) {
-                        variableGrid[var.Priority, 2].Value = autoConnectEnabled ? var.Value : "";
+                        variableGrid[var.Priority, 2].Value = showVariableContent ? var.Value : "";
                         variableGrid[var.Priority, 2].ToolTipText = var.Value;
                     }
                 }
@@ -393,7 +393,7 @@ namespace OBDAFEN.SiemensPlc
         private void OnShowValuesChanged(object sender, EventArgs e)
         {
             // Refresh immediately so cells blank or refill without waiting for the next update.
-            autoConnectEnabled = autoConnectCheckBox.Checked;
+            showVariableContent = showValuesCheckBox.Checked;
             RefreshGrid();
         }
 
@@ -404,9 +404,9 @@ namespace OBDAFEN.SiemensPlc
             RefreshGrid();
         }
 
-        private void OnShowDetailsChanged(object sender, EventArgs e)
+        private void OnVerifyWritesChanged(object sender, EventArgs e)
         {
-            isBusy = detailsCheckBox.Checked;
+            verifyWrites = verifyWritesCheckBox.Checked;
         }
 
 

@@ -250,7 +250,7 @@ namespace OBDAFEN.SiemensPlc
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal void UpdateChecked()
             {
-                Owner.autoConnectCheckBox.Checked = value;
+                Owner.showValuesCheckBox.Checked = value;
             }
         }
         #endregion
@@ -390,7 +390,7 @@ namespace OBDAFEN.SiemensPlc
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal void SetText()
             {
-                Owner.ipAddressBox.Text = value.ToString();
+                Owner.slotBox.Text = value.ToString();
             }
         }
         #endregion
@@ -404,7 +404,7 @@ namespace OBDAFEN.SiemensPlc
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal void SetText()
             {
-                Owner.pingTimeoutBox.Text = value.ToString();
+                Owner.cycleTimeBox.Text = value.ToString();
             }
         }
         #endregion
@@ -446,7 +446,7 @@ namespace OBDAFEN.SiemensPlc
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal void SetChecked()
             {
-                Owner.enableLogCheck.Checked = value;
+                Owner.logToFileCheck.Checked = value;
             }
         }
         #endregion
@@ -460,7 +460,7 @@ namespace OBDAFEN.SiemensPlc
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal void SetChecked()
             {
-                Owner.logToFileCheck.Checked = value;
+                Owner.enableLogCheck.Checked = value;
             }
         }
         #endregion
@@ -474,7 +474,7 @@ namespace OBDAFEN.SiemensPlc
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal void SetText()
             {
-                Owner.intervalBox.Text = value;
+                Owner.logFolderBox.Text = value;
             }
         }
         #endregion
@@ -488,7 +488,7 @@ namespace OBDAFEN.SiemensPlc
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal void SetText()
             {
-                Owner.logMaxFilesTextBox.Text = value.ToString();
+                Owner.maxLogLinesBox.Text = value.ToString();
             }
         }
         #endregion
@@ -506,8 +506,8 @@ namespace OBDAFEN.SiemensPlc
         }
         #endregion
 
-        #region class RowRefresher
-        private sealed class RowRefresher
+        #region class RowRemover
+        private sealed class RowRemover
         {
             public vmS7Client Owner;
             public int cnt;
@@ -645,9 +645,9 @@ namespace OBDAFEN.SiemensPlc
             {
                 ListBox log = Owner.logListBox;
                 log.Items.Add(msg);
-                // The oldest items are dropped until the list is within logMaxFiles, also after the
+                // The oldest items are dropped until the list is within maxLogShownLines, also after the
                 // limit is lowered.
-                while (log.Items.Count > Owner.logMaxFiles)
+                while (log.Items.Count > Owner.maxLogShownLines)
                     log.Items.RemoveAt(0);
                 // Scrolls so the newest item sits on the bottom visible line. For example, 50
                 // items with Height 130 and ItemHeight 13 show 10 lines, so TopIndex becomes 40.

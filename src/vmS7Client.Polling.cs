@@ -83,7 +83,7 @@ namespace OBDAFEN.SiemensPlc
 				UpdateVariableValidity();
 			}
 
-			RefreshRowCount();
+			RemoveVariableRows();
 
 			// One controller instance is shared by every cell of every row.
 			GridRowController pFX = new GridRowController (this);
@@ -132,7 +132,7 @@ namespace OBDAFEN.SiemensPlc
 			// created, even when already running.
 			if (!Simulate && !Ping(out Time)) return false;
 			// An already running client returns true without reconnecting.
-			if (isActivated) return true;
+			if (isRunning) return true;
 
 			int errCode = 0;
             plc = new S7.Net.Plc(cpuType, ipAddress, rack, slot);
@@ -171,7 +171,7 @@ namespace OBDAFEN.SiemensPlc
 					BeginInvoke( new Action( ResetStatusText ) );
 				}
 
-				isActivated = true;
+				isRunning = true;
 				// Writes queued before the start are discarded.
 				writeQueue.Clear ();
 			}
@@ -187,13 +187,13 @@ namespace OBDAFEN.SiemensPlc
 			if (pollThread != null && pollThread.IsAlive) {
 				pollCancellation.Cancel ();
 				// PollLoop gets up to 5 seconds to finish before the thread is aborted.
-				if (!connectSignal.WaitOne (5000)) pollThread.Abort ();
+				if (!threadEndedSignal.WaitOne (5000)) pollThread.Abort ();
 			}
 
 			// In simulation plc was never opened.
 			if (!Simulate && plc != null) plc.Close ();
 
-			isActivated = false;
+			isRunning = false;
 			// BeginInvoke needs a window handle, so the status update is skipped without one.
 			if( IsHandleCreated ) BeginInvoke( new Action( ShowStatusMessage ) );
 		}
@@ -211,17 +211,17 @@ namespace OBDAFEN.SiemensPlc
 				// Waits with no timeout, except on the poll thread itself (at the end of an expired
 				// trial on a control without a handle, Application.Exit disposes the forms there);
 				// that loop ends on its next tick.
-				if (Thread.CurrentThread != pollThread) connectSignal.WaitOne ();
+				if (Thread.CurrentThread != pollThread) threadEndedSignal.WaitOne ();
 			}
 
 			if (monitorThread != null && monitorThread.IsAlive) {
 				cancellationSource.Cancel ();                      // stop_thread
-				connectSignal.WaitOne ();
+				threadEndedSignal.WaitOne ();
 			}
 
 			if (!Simulate && plc != null) plc.Close ();
 
-			isActivated = false;
+			isRunning = false;
 		}
 
 		#endregion
@@ -414,9 +414,9 @@ namespace OBDAFEN.SiemensPlc
 						for (int retry = 0; retry < 5; retry++) {
 							lock (v) {
 								plc.WriteBytes (dt, v.DB, v.StartAddr, tmp.Payload);
-								// When isBusy is false, the write counts as done without a
+								// When verifyWrites is false, the write counts as done without a
 								// read-back.
-								if (!isBusy) {
+								if (!verifyWrites) {
 									result = true;
 									break;
 								}
@@ -427,7 +427,7 @@ namespace OBDAFEN.SiemensPlc
 									tmp.SourceVariable = ParseValue(tmp.SourceVariable, ref tmp.Payload, 0);
 									// The poll finds no change against the parsed value, so its cell is
 									// redrawn here.
-									if (IsHandleCreated && autoConnectEnabled)
+									if (IsHandleCreated && showVariableContent)
 										BeginInvoke (new Action (new CellDisplayRefresher { Owner = this, Target = v }.RefreshCell));
 									result = true;
 									break;
@@ -442,9 +442,9 @@ namespace OBDAFEN.SiemensPlc
 				ErrMsg = ex.Message;
 				System.Console.WriteLine (ex.StackTrace);
 			}
-			// pollSignal is set after every pass, even after an exception. result is true once any
+			// writeDoneSignal is set after every pass, even after an exception. result is true once any
 			// entry succeeds, and false for an empty queue.
-			pollSignal.Set();
+			writeDoneSignal.Set();
 			return result;
 		}
 
@@ -560,7 +560,7 @@ namespace OBDAFEN.SiemensPlc
 				}
 			}
 			// Stop and CloseThreads wait on this signal to learn that the loop has ended.
-			connectSignal.Set();
+			threadEndedSignal.Set();
 		}
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private object ReadBitArray(int db, int startAddr, int bitAddr, int len)
@@ -602,7 +602,7 @@ namespace OBDAFEN.SiemensPlc
 					refresher.Target.RawValue = s.RawValue;
 					refresher.Target = s;
 					list.Add (refresher.Target);
-					if (IsHandleCreated && autoConnectEnabled)
+					if (IsHandleCreated && showVariableContent)
 						BeginInvoke (new Action (refresher.RefreshCell));
 				}          
 			}
@@ -619,7 +619,7 @@ namespace OBDAFEN.SiemensPlc
 
 			readSignal.Set ();
 			// Ends the wait of a Set that queued a simulated write.
-			pollSignal.Set ();
+			writeDoneSignal.Set ();
 			return true;
 		}
 
@@ -689,7 +689,7 @@ namespace OBDAFEN.SiemensPlc
 
 								v.RawValue = val;
 								list.Add (new Variable (v));
-								if (IsHandleCreated && autoConnectEnabled) 
+								if (IsHandleCreated && showVariableContent) 
 									BeginInvoke (new Action (refresher.RefreshCell));
 
 								// Each change is raised as its own batch on a pool thread, and
@@ -746,7 +746,7 @@ namespace OBDAFEN.SiemensPlc
 		/// 入力された値を選択中の変数に書き込みます。
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnValueTextChanged(object sender, EventArgs e) {
+		private void OnSetValueClick(object sender, EventArgs e) {
 			// Called by the Set button and by Enter in the box. An empty box or no selected variable
 			// writes nothing.
 			if (string.IsNullOrEmpty(_strSelectedVariableName) || string.IsNullOrEmpty(valueTextBox.Text)) return;

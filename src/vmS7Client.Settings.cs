@@ -30,12 +30,12 @@ namespace OBDAFEN.SiemensPlc
             pingTickCount++;
             // The timer stops and the count resets when repeat is off, on the 1000th tick, or
             // whenever auto reconnect is on. Otherwise pinging goes on every tick until the limit.
-            if ((!isConnectionLost || pingTickCount == 1000) || autoRecoverEnabled)
+            if ((!repeatPing || pingTickCount == 1000) || autoRecoverEnabled)
             {
                 pingTimer.Stop();
                 pingTickCount = 0;
             }
-            if (isConnectionLost)
+            if (repeatPing)
             {
                 statusLabel.Text += "/" + pingTickCount;
             }
@@ -48,9 +48,9 @@ namespace OBDAFEN.SiemensPlc
         }
         private void OnRepeatPingChanged(object sender, EventArgs e)
         {
-            // The checkbox feeds isConnectionLost, which keeps OnPingTimerTick from stopping the
+            // The checkbox feeds repeatPing, which keeps OnPingTimerTick from stopping the
             // timer.
-            isConnectionLost = repeatPingCheckBox.Checked;
+            repeatPing = repeatPingCheckBox.Checked;
         }
 		#endregion
 		//--- Daten sonstiger Controls in Dialog schreiben -------
@@ -62,15 +62,15 @@ namespace OBDAFEN.SiemensPlc
             cpuComboBox.Text = System.Linq.Enumerable.SingleOrDefault<string>(System.Linq.Enumerable.Select<System.Collections.Generic.KeyValuePair<string, S7.Net.CpuType>, string>(System.Linq.Enumerable.Where<System.Collections.Generic.KeyValuePair<string, S7.Net.CpuType>>(CpuTypes, item => item.Value == cpuType), item => item.Key));
             ipTextBox.Text = ipAddress;
             rackBox.Text = rack.ToString();
-            ipAddressBox.Text = slot.ToString();
-            pingTimeoutBox.Text = pollCycleMs.ToString();
-            enableLogCheck.Checked = isPolling;
-            logToFileCheck.Checked = isCheckingLicense;
-            intervalBox.Text = connectionName;
-            logMaxFilesTextBox.Text = logMaxFiles.ToString();
-            detailsCheckBox.Checked = isBusy;
+            slotBox.Text = slot.ToString();
+            cycleTimeBox.Text = pollCycleMs.ToString();
+            logToFileCheck.Checked = saveToLogFile;
+            enableLogCheck.Checked = enableLog;
+            logFolderBox.Text = logFilePath;
+            maxLogLinesBox.Text = maxLogShownLines.ToString();
+            verifyWritesCheckBox.Checked = verifyWrites;
             autoRecoverCheck.Checked = autoRecoverEnabled;
-            autoConnectCheckBox.Checked = autoConnectEnabled;
+            showValuesCheckBox.Checked = showVariableContent;
             RefreshVariableGrid();
             RefreshGrid();
         }
@@ -120,16 +120,16 @@ namespace OBDAFEN.SiemensPlc
                 rack = (short)config.GetInt("Rack");
                 slot = (short)config.GetInt("Slot");
                 pollCycleMs = config.GetInt("CycleTime");
-                isPolling = config.GetBoolean("WriteLogFile");
-                connectionName = config.Get("LogFolder");
-                isCheckingLicense = config.GetBoolean("ShowErrors");
-                logMaxFiles = config.GetInt("MaxLogFiles");
+                saveToLogFile = config.GetBoolean("WriteLogFile");
+                logFilePath = config.Get("LogFolder");
+                enableLog = config.GetBoolean("ShowErrors");
+                maxLogShownLines = config.GetInt("MaxLogFiles");
                 autoRecoverEnabled = config.GetBoolean("AutoReconnect");
                 monitorInterval = config.GetInt("MonitorInterval");
                 // ShowDetails and PingTimeout are optional keys, and their current values stay
                 // when absent. All other keys are read without a check.
                 if (config.GetKeys().Contains("ShowDetails"))
-                    isBusy = config.GetBoolean("ShowDetails");
+                    verifyWrites = config.GetBoolean("ShowDetails");
                 if (config.GetKeys().Contains("PingTimeout"))
                     pingTimeoutMs = config.GetInt("PingTimeout");
 
@@ -153,8 +153,8 @@ namespace OBDAFEN.SiemensPlc
                 RefreshControlsFromSettings();
                 // This runs after the settings are applied. A failure to create the folder still
                 // makes the load return false.
-                if (!System.IO.Directory.Exists(connectionName))
-                    System.IO.Directory.CreateDirectory(connectionName);
+                if (!System.IO.Directory.Exists(logFilePath))
+                    System.IO.Directory.CreateDirectory(logFilePath);
             }
             catch (Exception e)
             {
@@ -186,13 +186,13 @@ namespace OBDAFEN.SiemensPlc
             config.Set("Rack", rack);
             config.Set("Slot", slot);
             config.Set("CycleTime", pollCycleMs);
-            config.Set("WriteLogFile", isPolling);
-            config.Set("LogFolder", connectionName);
-            config.Set("ShowErrors", isCheckingLicense);
-            config.Set("MaxLogFiles", logMaxFiles);
+            config.Set("WriteLogFile", saveToLogFile);
+            config.Set("LogFolder", logFilePath);
+            config.Set("ShowErrors", enableLog);
+            config.Set("MaxLogFiles", maxLogShownLines);
             config.Set("AutoReconnect", autoRecoverEnabled);
             config.Set("MonitorInterval", monitorInterval);
-            config.Set("ShowDetails", isBusy);
+            config.Set("ShowDetails", verifyWrites);
             config.Set("PingTimeout", pingTimeoutMs);
 
             config = source.AddConfig("Variables");
@@ -224,44 +224,44 @@ namespace OBDAFEN.SiemensPlc
         void OnSlotTextChanged(object sender, EventArgs e)
         {
             // Same rule as rack: unparseable or negative text gives 0.
-            short.TryParse(ipAddressBox.Text, out slot);
+            short.TryParse(slotBox.Text, out slot);
             if (slot < 0)
                 slot = 0;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void OnTimeoutTextChanged(object sender, EventArgs e)
+        void OnCycleTimeTextChanged(object sender, EventArgs e)
         {
             // The minimum is 20. Unparseable text first becomes 0 and then 20.
-            int.TryParse(pingTimeoutBox.Text, out pollCycleMs);
+            int.TryParse(cycleTimeBox.Text, out pollCycleMs);
             if (pollCycleMs < 20)
                 pollCycleMs = 20;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         void OnLogToFileChanged(object sender, EventArgs e)
         {
-            isPolling = enableLogCheck.Checked;
+            saveToLogFile = logToFileCheck.Checked;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void OnLoggingCheckedChanged(object sender, EventArgs e)
+        void OnEnableLogChanged(object sender, EventArgs e)
         {
-            isCheckingLicense = logToFileCheck.Checked;
-            // The other log controls are usable only while logToFileCheck is checked.
-            enableLogCheck.Enabled = isCheckingLicense;
-            intervalBox.Enabled = isCheckingLicense;
-            logMaxFilesTextBox.Enabled = isCheckingLicense;
+            enableLog = enableLogCheck.Checked;
+            // The other log controls are usable only while enableLogCheck is checked.
+            logToFileCheck.Enabled = enableLog;
+            logFolderBox.Enabled = enableLog;
+            maxLogLinesBox.Enabled = enableLog;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         void OnLogDirectoryChanged(object sender, EventArgs e)
         {
-            connectionName = intervalBox.Text;
+            logFilePath = logFolderBox.Text;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void OnLogMaxFilesChanged(object sender, EventArgs e)
+        void OnMaxLogLinesChanged(object sender, EventArgs e)
         {
             // At least one file is kept. Unparseable text becomes 1.
-            int.TryParse(logMaxFilesTextBox.Text, out logMaxFiles);
-            if (logMaxFiles < 1)
-                logMaxFiles = 1;
+            int.TryParse(maxLogLinesBox.Text, out maxLogShownLines);
+            if (maxLogShownLines < 1)
+                maxLogShownLines = 1;
         }
         #region Minimize buttons handling
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -270,33 +270,33 @@ namespace OBDAFEN.SiemensPlc
             Rectangle tabRect = mainTabs.GetTabRect(0);
             // This places a 10×10 square 14 px from the right edge, centred on the first tab
             // header. For example, Top 2 and Height 24 give y = 2 + 7 = 9.
-            closeButtonBounds = new Rectangle(this.Width - 14, tabRect.Top + (tabRect.Height - 10) / 2, 10, 10);
+            collapseButtonBounds = new Rectangle(this.Width - 14, tabRect.Top + (tabRect.Height - 10) / 2, 10, 10);
 
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         void OnCollapseButtonPaint(object sender, PaintEventArgs e)
         {
-            if (closeButtonBounds.Contains(mouseLocation))
+            if (collapseButtonBounds.Contains(mouseLocation))
             {
-                if (buttonInset == 0)
-                    e.Graphics.FillRectangle(Brushes.Green, closeButtonBounds);
+                if (expandedHeight == 0)
+                    e.Graphics.FillRectangle(Brushes.Green, collapseButtonBounds);
                 else
                 {
-                    Rectangle rect = closeButtonBounds;
+                    Rectangle rect = collapseButtonBounds;
                     // Shrinking 3 px top and bottom turns the 10×10 square into a 10×4 bar while
-                    // buttonInset is nonzero.
+                    // expandedHeight is nonzero.
                     rect.Inflate(0, -3);
                     e.Graphics.FillRectangle(Brushes.Green, rect);
                 }
             }
             else
             {
-                if (buttonInset == 0)
-                    e.Graphics.FillRectangle(Brushes.DarkGoldenrod, closeButtonBounds);
+                if (expandedHeight == 0)
+                    e.Graphics.FillRectangle(Brushes.DarkGoldenrod, collapseButtonBounds);
                 else
                 {
-                    Rectangle rect = closeButtonBounds;
+                    Rectangle rect = collapseButtonBounds;
                     rect.Inflate(0, -3);
                     e.Graphics.FillRectangle(Brushes.DarkGoldenrod, rect);
                 }
@@ -312,13 +312,13 @@ namespace OBDAFEN.SiemensPlc
         {
             mouseLocation = e.Location;
             // Only the button area is repainted, including child controls.
-            this.Invalidate(closeButtonBounds, true);
+            this.Invalidate(collapseButtonBounds, true);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         void OnCollapseButtonClick(object sender, MouseEventArgs e)
         {
             // Clicks outside the button square are ignored.
-            if (closeButtonBounds.Contains(e.Location))
+            if (collapseButtonBounds.Contains(e.Location))
                 Collapse = !Collapse;
         }
         #endregion
@@ -364,8 +364,8 @@ namespace OBDAFEN.SiemensPlc
                     }
                 }
             }
-            // connectSignal is set once the loop ends after cancellation.
-            connectSignal.Set();
+            // threadEndedSignal is set once the loop ends after cancellation.
+            threadEndedSignal.Set();
             Console.WriteLine("Thread beendet");
         }
 		#endregion
@@ -373,14 +373,14 @@ namespace OBDAFEN.SiemensPlc
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		void WriteLogEntry(string msg)
         {
-            // isPolling alone decides whether entries reach a file.
-            if (!isPolling)
+            // saveToLogFile alone decides whether entries reach a file.
+            if (!saveToLogFile)
                 return;     // Ausgabe in Datei nicht gewünscht
 
             try // Evt. Verzeichnis anlegen
             {
-                if (!System.IO.Directory.Exists(connectionName))
-                    System.IO.Directory.CreateDirectory(connectionName);
+                if (!System.IO.Directory.Exists(logFilePath))
+                    System.IO.Directory.CreateDirectory(logFilePath);
             }
             catch (Exception e)
             {
@@ -394,7 +394,7 @@ namespace OBDAFEN.SiemensPlc
             // There is one file per calendar day, named Name_Tagging_yyyyMMdd.log inside the log
             // folder.
             string fileName = this.Name + "_Tagging_" + now.ToString("yyyyMMdd");
-            fileName = connectionName + @"\" + fileName + ".log";
+            fileName = logFilePath + @"\" + fileName + ".log";
 
             // The lock serializes appends through syncRoot so writers do not interleave in the
             // daily file.
@@ -419,11 +419,11 @@ namespace OBDAFEN.SiemensPlc
         [MethodImpl(MethodImplOptions.NoInlining)]
         void ShowError(string msg)
         {
-            // When isCheckingLicense is false, the message is dropped entirely.
+            // When enableLog is false, the message is dropped entirely.
             ErrorMessageInvoker BIM = new ErrorMessageInvoker();
             BIM.Owner = this;
             BIM.msg = msg;
-            if (!isCheckingLicense)
+            if (!enableLog)
                 return;
 
             BIM.msg = System.DateTime.Now.ToLongTimeString() + " : " + BIM.msg;
@@ -438,7 +438,7 @@ namespace OBDAFEN.SiemensPlc
             // The dialog of the last click (or of InitializeComponent) is released first.
             fileDialog.Dispose();
             fileDialog = new OpenFileDialog();
-            fileDialog.InitialDirectory = intervalBox.Text;
+            fileDialog.InitialDirectory = logFolderBox.Text;
             fileDialog.RestoreDirectory = true;
             fileDialog.FilterIndex = 1;
 
@@ -514,17 +514,17 @@ namespace OBDAFEN.SiemensPlc
                 case CpuType.S7200:
                 case CpuType.Logo0BA8:
                     rackBox.Enabled = false;
-                    ipAddressBox.Enabled = false;
+                    slotBox.Enabled = false;
                     break;
                 case CpuType.S7300:
                 case CpuType.S7400:
                     rackBox.Enabled = true;
-                    ipAddressBox.Enabled = true;
+                    slotBox.Enabled = true;
                     break;
                 case CpuType.S71200:
                 case CpuType.S71500:
                     rackBox.Enabled = true;
-                    ipAddressBox.Enabled = true;
+                    slotBox.Enabled = true;
                     break;
             }
         }

@@ -163,14 +163,14 @@ namespace OBDAFEN.SiemensPlc
 				if (!bln) return false;
 				// Reset before queuing, so a signal left over from an earlier cycle cannot satisfy
 				// this wait.
-				pollSignal.Reset();
+				writeDoneSignal.Reset();
 				lock (writeQueue)
 				{
 					writeQueue.Enqueue(new WriteRequest( v, bDst, value ) );
 				}
-				// logLineCount is used as the timeout in milliseconds (1000 by default). On
+				// waitTimeoutMs is used as the timeout in milliseconds (1000 by default). On
 				// timeout the request stays queued and true is still returned.
-				if (wait && !pollSignal.WaitOne( logLineCount ) )
+				if (wait && !writeDoneSignal.WaitOne( waitTimeoutMs ) )
 				{
 					this.ErrMsg = this.Name + " wait result of write operation timeout.";
 					return bln;
@@ -191,10 +191,10 @@ namespace OBDAFEN.SiemensPlc
 			{
 				if (wait)
 				{
-					// Waits for the next read cycle for up to logLineCount ms. A timeout only sets
+					// Waits for the next read cycle for up to waitTimeoutMs ms. A timeout only sets
 					// ErrMsg, and the current cached value is still returned.
 					readSignal.Reset();
-					if (!readSignal.WaitOne(logLineCount))
+					if (!readSignal.WaitOne(waitTimeoutMs))
 						this.ErrMsg = this.Name + " wait result of write operation timeout.";
 				}
 				lock (variables)
@@ -236,11 +236,11 @@ namespace OBDAFEN.SiemensPlc
 			variables = new Dictionary<string, Variable>();
 			deviceAreas = new Dictionary<string, DataTypeMap>();
 			errorMessage = "";
-			isActivated = false;
+			isRunning = false;
 			isReady = false;
 			ping = new Ping();
 			pingTimeoutMs = 5000;
-			isConnectionLost = false;
+			repeatPing = false;
 			licenseCheckDelay = 0;
 			plc = null;
 			cpuType = CpuType.S7300;
@@ -248,23 +248,23 @@ namespace OBDAFEN.SiemensPlc
 			rack = 0;
 			slot = 2;
 			monitorInterval = 1000;
-			isPolling = false;
-			isCheckingLicense = false;
-			autoConnectEnabled = false;
-			connectionName = "Click here to get your machine code";
-			logMaxFiles = 30;
-			logLineCount = 1000;
+			saveToLogFile = false;
+			enableLog = false;
+			showVariableContent = false;
+			logFilePath = "Click here to get your machine code";
+			maxLogShownLines = 30;
+			waitTimeoutMs = 1000;
 			pollCycleMs = 500;
-			isBusy = false;
-			buttonInset = 0;
+			verifyWrites = false;
+			expandedHeight = 0;
 			pollCancellation = new CancellationTokenSource();
 			autoRecoverEnabled = false;
 			reconnectInterval = 3000;
 			cancellationSource = new CancellationTokenSource();
-			connectSignal = new AutoResetEvent(false);
+			threadEndedSignal = new AutoResetEvent(false);
 			cellValueController = new CellValueController();
 			writeQueue = new Queue<WriteRequest>();
-			pollSignal = new AutoResetEvent(false);
+			writeDoneSignal = new AutoResetEvent(false);
 			readSignal = new AutoResetEvent(false);
 			syncRoot = new object();
 			components = null;
@@ -318,10 +318,10 @@ namespace OBDAFEN.SiemensPlc
 			Rectangle tabRect = mainTabs.GetTabRect(0);
 			// This is a 10x10 box 14 px from the right edge, centred vertically on the first tab.
 			// A tab with Top 0 and Height 20 puts it at y 5.
-			closeButtonBounds = new Rectangle(this.Width - 14, tabRect.Top + (tabRect.Height - 10) / 2, 10, 10);
-			collapsedBounds = new Rectangle(bottomPanel.Right - 12, bottomPanel.Bottom - 12, 8, 8);
+			collapseButtonBounds = new Rectangle(this.Width - 14, tabRect.Top + (tabRect.Height - 10) / 2, 10, 10);
+			floatButtonBounds = new Rectangle(bottomPanel.Right - 12, bottomPanel.Bottom - 12, 8, 8);
 			RefreshControlsFromSettings();
-			if (isActivated)
+			if (isRunning)
 			{
 				actionButton.Text = "Stop";
 				statusLabel.Text = "Status:Logging";
@@ -329,8 +329,8 @@ namespace OBDAFEN.SiemensPlc
 			}
 			// The previous flag is restored afterwards, so this check does not change the caller's
 			// state.
-			bool b = isCheckingLicense;
-			isCheckingLicense = true;
+			bool b = enableLog;
+			enableLog = true;
 			licenseCheckDelay = 0;
 			int days = 0;
 
@@ -355,7 +355,7 @@ namespace OBDAFEN.SiemensPlc
 					activateButton.Text = "Registered";
 					break;
 			}
-			isCheckingLicense = b;
+			enableLog = b;
 
 		}
 
@@ -411,9 +411,9 @@ namespace OBDAFEN.SiemensPlc
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		void RefreshRowCount()
+		void RemoveVariableRows()
 		{
-			RowRefresher refresher = new RowRefresher();
+			RowRemover refresher = new RowRemover();
 			refresher.Owner = this;
 			refresher.cnt = this.variableGrid.RowsCount;
 			// A count of 1 means only the header row is left.

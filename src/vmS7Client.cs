@@ -33,14 +33,14 @@ namespace OBDAFEN.SiemensPlc {
 		private Dictionary<string, DataTypeMap> deviceAreas;
 		private string errorMessage;
 		private TabPage hiddenTabPage;
-		private bool isActivated;
+		private bool isRunning;
 		public string _strSelectedVariableName;
 		public string _strAddr;
 		private System.Int32 pingTickCount;
 		private bool isReady;
 		private System.Net.NetworkInformation.Ping ping;
 		private System.Int32 pingTimeoutMs;
-		private bool isConnectionLost;
+		private bool repeatPing;
 		private System.Int32 licenseCheckDelay;
 		private Plc plc;
 		private CpuType cpuType;
@@ -48,19 +48,19 @@ namespace OBDAFEN.SiemensPlc {
 		private System.Int16 rack;
 		private System.Int16 slot;
 		private System.Int32 monitorInterval;
-		private bool isPolling;
-		private bool isCheckingLicense;
-		private bool autoConnectEnabled;
+		private bool saveToLogFile;
+		private bool enableLog;
+		private bool showVariableContent;
 		private bool showContentsInHex;
-		private string connectionName;
-		private System.Int32 logMaxFiles;
-		private System.Int32 logLineCount;
+		private string logFilePath;
+		private System.Int32 maxLogShownLines;
+		private System.Int32 waitTimeoutMs;
 		private System.Int32 pollCycleMs;
-		private bool isBusy;
-		private Rectangle closeButtonBounds;
-		private Rectangle collapsedBounds;
+		private bool verifyWrites;
+		private Rectangle collapseButtonBounds;
+		private Rectangle floatButtonBounds;
 		private Point mouseLocation;
-		private System.Int32 buttonInset;
+		private System.Int32 expandedHeight;
 		public TcpIpEventHandler<vmTcpIpNotifyEventArgs> onLineStateChanged;
 		private CancellationTokenSource pollCancellation;
 		private Thread pollThread;
@@ -68,13 +68,13 @@ namespace OBDAFEN.SiemensPlc {
 		private System.Int32 reconnectInterval;
 		private CancellationTokenSource cancellationSource;
 		private Thread monitorThread;
-		private AutoResetEvent connectSignal;
+		private AutoResetEvent threadEndedSignal;
 		private DockExtender dockExtender;
 		private IFloaty floatHost;
 		private SourceGrid.Cells.Controllers.ToolTipText cellToolTip;
 		private CellValueController cellValueController;
 		private Queue<WriteRequest> writeQueue;
-		private AutoResetEvent pollSignal;
+		private AutoResetEvent writeDoneSignal;
 		private AutoResetEvent readSignal;
 		private object syncRoot;
 		private IContainer components;
@@ -105,38 +105,38 @@ namespace OBDAFEN.SiemensPlc {
 		[Category("OBDAFEN")]
 		public bool ShowVariableContent {
 			get {
-				return autoConnectEnabled;
+				return showVariableContent;
 			}
 			set {
 				bool newValue = value;
-				autoConnectEnabled = newValue;
+				showVariableContent = newValue;
 				// The field is stored first and the check box is updated later on the UI thread;
 				// before the handle exists only the field changes, because BeginInvoke needs a
 				// handle.
 				if (IsHandleCreated) this.BeginInvoke(new Action(delegate {
-					this.autoConnectCheckBox.Checked = this.autoConnectEnabled;
+					this.showValuesCheckBox.Checked = this.showVariableContent;
 				}));
 			}
 		}
 
 		System.Windows.Forms.TabPage settingsTab;
 		System.Windows.Forms.GroupBox plcConfigGroup;
-		System.Windows.Forms.TextBox ipAddressBox;
+		System.Windows.Forms.TextBox slotBox;
 		System.Windows.Forms.TextBox rackBox;
 		System.Windows.Forms.Label rackLabel;
 		System.Windows.Forms.TextBox ipTextBox;
 		System.Windows.Forms.Label addressLabel;
 		System.Windows.Forms.Label ipLabel;
 		System.Windows.Forms.GroupBox loggingGroup;
-		System.Windows.Forms.CheckBox logToFileCheck;
-		System.Windows.Forms.TextBox logMaxFilesTextBox;
-		System.Windows.Forms.Label logPathLabel;
-		System.Windows.Forms.TextBox intervalBox;
-		System.Windows.Forms.Label intervalLabel;
 		System.Windows.Forms.CheckBox enableLogCheck;
+		System.Windows.Forms.TextBox maxLogLinesBox;
+		System.Windows.Forms.Label logPathLabel;
+		System.Windows.Forms.TextBox logFolderBox;
+		System.Windows.Forms.Label intervalLabel;
+		System.Windows.Forms.CheckBox logToFileCheck;
 		System.Windows.Forms.GroupBox pingGroup;
 		System.Windows.Forms.Button browseButton;
-		System.Windows.Forms.TextBox pingTimeoutBox;
+		System.Windows.Forms.TextBox cycleTimeBox;
 		System.Windows.Forms.Label pingTimeoutLabel;
 		System.Windows.Forms.CheckBox autoRecoverCheck;
 		System.Windows.Forms.Panel bottomPanel;
@@ -145,9 +145,9 @@ namespace OBDAFEN.SiemensPlc {
 		System.Windows.Forms.Label cpuTypeHint;
 		System.Windows.Forms.ComboBox cpuComboBox;
 		System.Windows.Forms.Label cycleTimeLabel;
-		System.Windows.Forms.CheckBox autoConnectCheckBox;
+		System.Windows.Forms.CheckBox showValuesCheckBox;
 		System.Windows.Forms.CheckBox hexCheckBox;
-		System.Windows.Forms.CheckBox detailsCheckBox;
+		System.Windows.Forms.CheckBox verifyWritesCheckBox;
 		SourceGrid.Grid variableGrid;
 		System.Windows.Forms.Button saveButton;
 		System.Windows.Forms.TextBox valueTextBox;
@@ -190,7 +190,7 @@ namespace OBDAFEN.SiemensPlc {
 			set {
 				System.Int16 newValue = value;
 				slot = newValue;
-				if (IsHandleCreated) this.BeginInvoke(new Action(() => { this.ipAddressBox.Text = this.slot.ToString(); }));
+				if (IsHandleCreated) this.BeginInvoke(new Action(() => { this.slotBox.Text = this.slot.ToString(); }));
 			}
 		}
 
@@ -206,7 +206,7 @@ namespace OBDAFEN.SiemensPlc {
 				// Values below 20 ms are stored as 20, so setting 5 makes both the getter and the
 				// text box show 20.
 				if ( pollCycleMs < 20 )  pollCycleMs = 20 ;
-				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.pingTimeoutBox.Text = this.pollCycleMs.ToString ( ) ; } ) ) ; 
+				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.cycleTimeBox.Text = this.pollCycleMs.ToString ( ) ; } ) ) ; 
 			}
 		}
 
@@ -240,12 +240,12 @@ namespace OBDAFEN.SiemensPlc {
 		[Category("OBDAFEN")]
 		public bool SaveToLogFile {
 			get {
-				return isPolling;
+				return saveToLogFile;
 			}
 			set {
 				bool newValue = value;
-				isPolling = newValue;
-				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.enableLogCheck.Checked = this.isPolling; } ) ) ; 
+				saveToLogFile = newValue;
+				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.logToFileCheck.Checked = this.saveToLogFile; } ) ) ; 
 			}
 		}
 
@@ -253,12 +253,12 @@ namespace OBDAFEN.SiemensPlc {
 		[Category ( "OBDAFEN" ) ]
 		public bool EnableLog {
 			get {
-				return isCheckingLicense;
+				return enableLog;
 			}
 			set {
 				bool newValue = value;
-				isCheckingLicense = newValue;
-				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.logToFileCheck.Checked = this.isCheckingLicense; } ) ) ; 
+				enableLog = newValue;
+				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.enableLogCheck.Checked = this.enableLog; } ) ) ; 
 			}
 		}
 
@@ -266,12 +266,12 @@ namespace OBDAFEN.SiemensPlc {
 		[Category("OBDAFEN")]
 		public string LogFilePath {
 			get {
-				return connectionName;
+				return logFilePath;
 			}
 			set {
 				string newValue = value;
-				connectionName = newValue;
-				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.intervalBox.Text = this.connectionName; } ) ) ; 
+				logFilePath = newValue;
+				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.logFolderBox.Text = this.logFilePath; } ) ) ; 
 			}
 		}
 
@@ -279,12 +279,12 @@ namespace OBDAFEN.SiemensPlc {
 		[Category ( "OBDAFEN" ) ]
 		public int MaxLogShownLines {
 			get {
-				return logMaxFiles;
+				return maxLogShownLines;
 			}
 			set {
 				int newValue = value;
-				logMaxFiles = newValue;
-				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.logMaxFilesTextBox.Text = this.logMaxFiles.ToString ( ) ; } ) ) ; 
+				maxLogShownLines = newValue;
+				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.maxLogLinesBox.Text = this.maxLogShownLines.ToString ( ) ; } ) ) ; 
 			}
 		}
 
@@ -292,14 +292,14 @@ namespace OBDAFEN.SiemensPlc {
 		[Category("OBDAFEN")]
 		public bool Collapse {
 			get {
-				return buttonInset != 0 ;
+				return expandedHeight != 0 ;
 			}
 			set {
-				// buttonInset holds the expanded height while collapsed and is zero while
+				// expandedHeight holds the expanded height while collapsed and is zero while
 				// expanded, so the guard keeps a second collapse from overwriting the saved height
 				// with the already collapsed one.
-				if ( value && buttonInset == 0) {
-					buttonInset = Height ;
+				if ( value && expandedHeight == 0) {
+					expandedHeight = Height ;
 					Rectangle rect = mainTabs.GetTabRect(0);
 					// Collapsed height is the bottom of the first tab header plus the status bar,
 					// so only the tab strip and status remain visible.
@@ -310,9 +310,9 @@ namespace OBDAFEN.SiemensPlc {
 				}
 				// Restores only when a height was saved; expanding an already expanded control
 				// changes nothing but the repaint below.
-				if ( ! value && buttonInset > 0)  {
-					Height = buttonInset ;
-					buttonInset = 0 ;
+				if ( ! value && expandedHeight > 0)  {
+					Height = expandedHeight ;
+					expandedHeight = 0 ;
 				}
 				Invalidate ( ) ;
 			}

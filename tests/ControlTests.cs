@@ -21,8 +21,8 @@ public class ControlTests
                 H.F<TabControl>(c, "mainTabs").TabPages.Cast<TabPage>().Select(p => p.Text));
             Assert.Equal("10.1.2.3", H.F<TextBox>(c, "ipTextBox").Text);
             Assert.Equal("1", H.F<TextBox>(c, "rackBox").Text);
-            Assert.Equal("3", H.F<TextBox>(c, "ipAddressBox").Text);
-            Assert.Equal("250", H.F<TextBox>(c, "pingTimeoutBox").Text);
+            Assert.Equal("3", H.F<TextBox>(c, "slotBox").Text);
+            Assert.Equal("250", H.F<TextBox>(c, "cycleTimeBox").Text);
             Assert.Equal("S7-1200", H.F<ComboBox>(c, "cpuComboBox").Text);
         }
         finally { H.Close(c); }
@@ -37,11 +37,11 @@ public class ControlTests
             c.IpAddr = "127.0.0.9"; c.Slot = 4; c.CycleTime = 5; c.LogFilePath = "/tmp/plclog"; c.SaveToLogFile = true; c.EnableLog = false;
             H.Pump(() => false, 300);
             Assert.Equal("127.0.0.9", H.F<TextBox>(c, "ipTextBox").Text);
-            Assert.Equal("4", H.F<TextBox>(c, "ipAddressBox").Text);
-            Assert.Equal("20", H.F<TextBox>(c, "pingTimeoutBox").Text);
-            Assert.Equal("/tmp/plclog", H.F<TextBox>(c, "intervalBox").Text);
-            Assert.True(H.F<CheckBox>(c, "enableLogCheck").Checked);
-            Assert.False(H.F<CheckBox>(c, "logToFileCheck").Checked);
+            Assert.Equal("4", H.F<TextBox>(c, "slotBox").Text);
+            Assert.Equal("20", H.F<TextBox>(c, "cycleTimeBox").Text);
+            Assert.Equal("/tmp/plclog", H.F<TextBox>(c, "logFolderBox").Text);
+            Assert.True(H.F<CheckBox>(c, "logToFileCheck").Checked);
+            Assert.False(H.F<CheckBox>(c, "enableLogCheck").Checked);
             Assert.Equal(4, c.Slot);
             Assert.Equal("127.0.0.9", c.IpAddr);
         }
@@ -60,7 +60,7 @@ public class ControlTests
             Assert.False(H.F<TextBox>(c, "rackBox").Enabled);
             cpu.SelectedItem = "S7-1500";
             Assert.Equal("S7-1500", c.CurCpuType);
-            Assert.True(H.F<TextBox>(c, "ipAddressBox").Enabled);
+            Assert.True(H.F<TextBox>(c, "slotBox").Enabled);
         }
         finally { H.Close(c); }
     }

@@ -51,7 +51,7 @@ public class S7Tests
             Assert.True(H.Pump(() => "42".Equals(H.F<SourceGrid.Grid>(c, "variableGrid")[1, 2].Value)));
             H.F<CheckBox>(c, "hexCheckBox").Checked = true;
             Assert.Equal("002A", H.F<SourceGrid.Grid>(c, "variableGrid")[1, 2].Value);
-            H.F<CheckBox>(c, "autoConnectCheckBox").Checked = false;
+            H.F<CheckBox>(c, "showValuesCheckBox").Checked = false;
             Assert.False(c.ShowVariableContent);
             Assert.Equal("", H.F<SourceGrid.Grid>(c, "variableGrid")[1, 2].Value);
             H.Call(c, "OnConnectClick", null, EventArgs.Empty);
@@ -75,7 +75,7 @@ public class S7Tests
         });
         try
         {
-            H.F<CheckBox>(c, "detailsCheckBox").Checked = true;
+            H.F<CheckBox>(c, "verifyWritesCheckBox").Checked = true;
             Assert.True(c.Start());
             Assert.True(c.Set("Counts", "1,40000", true));
             Assert.Equal("1,40000", c.Get("Counts"));
