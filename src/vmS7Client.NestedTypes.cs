@@ -159,21 +159,21 @@ namespace OBDAFEN.SiemensPlc
         {
             public int Offset;
             public int Number;
-            public int ByteSize;
+            public int BlockType;
             public int Length;
-            public int MinOffset;
+            public int DbSize;
             private List<Variable> variables;
-            public List<Variable> Variables2;
+            public List<Variable> Variables;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
             public DataBlock(int _db)
             {
                 Number = _db;
-                // Starts at int.MaxValue, so any real offset is smaller than or equal to it.
-                MinOffset = int.MaxValue;
+                // Starts at int.MaxValue: a DB whose size is not known yet limits no read.
+                DbSize = int.MaxValue;
                 variables = new List<Variable>();
-                Variables2 = new List<Variable>();
-                ByteSize = 65;
+                Variables = new List<Variable>();
+                BlockType = Sharp7.S7Client.Block_DB;
             }
         }
         #endregion

@@ -86,7 +86,7 @@ namespace OBDAFEN.SiemensPlc
 			RemoveVariableRows();
 
 			// One controller instance is shared by every cell of every row.
-			GridRowController pFX = new GridRowController (this);
+			GridRowController rowController = new GridRowController (this);
 
 			foreach (var kvp in variables) {
 				int i = variableGrid.RowsCount;
@@ -100,16 +100,16 @@ namespace OBDAFEN.SiemensPlc
 				variableGrid [i, 0] = new SourceGrid.Cells.Cell ("", typeof(string));
 				variableGrid [i, 0].Value = var;
 				variableGrid [i, 0].Editor.EnableEdit = false;
-				variableGrid [i, 0].AddController(pFX);                      // event command by user
+				variableGrid [i, 0].AddController(rowController);                      // event command by user
 
 				variableGrid [i, 1] = new SourceGrid.Cells.Cell ("", typeof(string));
 				variableGrid [i, 1].Value = v.Name;
 				variableGrid [i, 1].Editor.EnableEdit= false;
-				variableGrid [i, 1].AddController(pFX);
+				variableGrid [i, 1].AddController(rowController);
 
 				variableGrid [i, 2] = new SourceGrid.Cells.Cell ("", typeof(string));
 				variableGrid [i, 2].Editor.EnableEdit = false;
-				variableGrid [i, 2].AddController(pFX);
+				variableGrid [i, 2].AddController(rowController);
 				variableGrid [i, 2].AddController(cellToolTip);
 				variableGrid [i, 2].AddController(cellValueController);
 			}
@@ -511,9 +511,9 @@ namespace OBDAFEN.SiemensPlc
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void PollLoop()
 		{
-			// cntPunch counts 20 ms ticks until the next full read. With pollCycleMs = 500 that is
+			// ticksToRead counts 20 ms ticks until the next full read. With pollCycleMs = 500 that is
 			// 25 ticks. Any value below 20 gives 0, and then a read happens on every tick.
-			int cntPunch = pollCycleMs / 20;
+			int ticksToRead = pollCycleMs / 20;
 			for(;;) {
 				if (pollCancellation.Token.IsCancellationRequested) {
 					break;
@@ -544,9 +544,9 @@ namespace OBDAFEN.SiemensPlc
 					// checked, so queued writes are not held back by pollCycleMs.
 					ProcessWriteQueue();
 
-					cntPunch --;
-					if (cntPunch > 0) continue;
-					cntPunch = pollCycleMs / 20;
+					ticksToRead --;
+					if (ticksToRead > 0) continue;
+					ticksToRead = pollCycleMs / 20;
 
 				// Holding the deviceAreas lock for the whole read keeps RefreshVariableGrid from
 				// regrouping variables partway through a pass.
@@ -630,42 +630,42 @@ namespace OBDAFEN.SiemensPlc
 		private bool ReadAllVariables()
 		{
 			List<Variable> list = new List<Variable> (100);
-			S7.Net.VarType rT = S7.Net.VarType.Word;
+			S7.Net.VarType varType = S7.Net.VarType.Word;
 			byte[] bytes = null;
-			DataBlock dVals = null;
+			DataBlock block = null;
 			bool bRes = true;
 
 			if (plc == null) return false;
 
-			foreach(var plcComp in deviceAreas)
+			foreach(var area in deviceAreas)
 			{
-				foreach(var dbl in plcComp.Value.VarsPerDB)
+				foreach(var entry in area.Value.VarsPerDB)
 				{				
 					try {
 						// Writes are serviced again before every block read, so they are not
 						// delayed by a long pass over many blocks.
 						ProcessWriteQueue ();
-						dVals = dbl.Value;
-						int blockLen = Math.Min (dVals.Length,
-							dVals.MinOffset - dVals.Offset
+						block = entry.Value;
+						int blockLen = Math.Min (block.Length,
+							block.DbSize - block.Offset
 						);
-						bytes = plc.ReadBytes (plcComp.Value.BlockDataType, dVals.Number, dVals.Offset, blockLen);
+						bytes = plc.ReadBytes (area.Value.BlockDataType, block.Number, block.Offset, blockLen);
 					} catch (Exception ex) {
 						bRes = false;
-						ErrMsg = string.Format("Exception(DB block:{0}, from:{1}, Length:{2}) Read failed:{3}", dVals.Number, dVals.Offset, dVals.Length, ex.Message);
+						ErrMsg = string.Format("Exception(DB block:{0}, from:{1}, Length:{2}) Read failed:{3}", block.Number, block.Offset, block.Length, ex.Message);
 						System.Console.WriteLine (ErrMsg +"\r\n"+ ex.StackTrace);
 						return false;
 					}
 
-					foreach(var item in dVals.Variables2)
+					foreach(var item in block.Variables)
 					{
 						CellDisplayRefresher refresher = new CellDisplayRefresher ();
 						refresher.Owner = this;
 						refresher.Target = item;
 						Variable v = refresher.Target;
-						TryMapVariableType(v, out rT);
+						TryMapVariableType(v, out varType);
 
-						int varByte  = plc.VarTypeToByteLength (rT, v.Size, v.BitAddr);
+						int varByte  = plc.VarTypeToByteLength (varType, v.Size, v.BitAddr);
 						// Invalid variables are skipped and keep their previous RawValue.
 						if (!v.IsValid)     continue;
 
@@ -673,8 +673,8 @@ namespace OBDAFEN.SiemensPlc
 						// A variable's position in the block buffer is StartAddr minus the block
 						// Offset. For example, StartAddr 12 in a block read from 10 starts at
 						// index 2.
-						Array.Copy (bytes, v.StartAddr - dVals.Offset, v.RawBytes, 0, varByte);
-						object val = plc.ParseBytes (rT, v.RawBytes, v.Size, v.BitAddr);
+						Array.Copy (bytes, v.StartAddr - block.Offset, v.RawBytes, 0, varByte);
+						object val = plc.ParseBytes (varType, v.RawBytes, v.Size, v.BitAddr);
 						if (val == null) {
 							ErrMsg = "Parse bytes error:" + v.Name ;
 						} else {

@@ -76,9 +76,9 @@ namespace OBDAFEN.SiemensPlc
 								// This is a bit offset counted from BitAddr, not a byte index. For
 								// example, BitAddr 6 with element 3 gives bit 9, which is byte 1,
 								// bit 1.
-								var byteIndex = v.BitAddr + i;
-								var Aligned_BitAddr = byteIndex % 8;
-								var Aligned_startByteAddr = byteIndex / 8;
+								var bitIndex = v.BitAddr + i;
+								var Aligned_BitAddr = bitIndex % 8;
+								var Aligned_startByteAddr = bitIndex / 8;
 								Sharp7.S7.SetBitAt(ref bDst, Aligned_startByteAddr, Aligned_BitAddr, x);
 							}
 							break;
@@ -427,7 +427,7 @@ namespace OBDAFEN.SiemensPlc
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		void RebuildDeviceGroups()
 		{
-			DataBlock engin = new DataBlock(0);
+			DataBlock block = new DataBlock(0);
 			// -1 never matches a DB number, so the first variable always opens a block.
 			int defDb = -1;
 			// This starts at the top of a 16-bit address space, so the first StartAddr seen in a
@@ -439,12 +439,12 @@ namespace OBDAFEN.SiemensPlc
 				deviceAreas.Clear();
 				// Sorting by Device, then DB, keeps variables of the same block adjacent. A new
 				// DataBlock is then opened only when the device or the DB number changes.
-				var leastToFurthest = variables.OrderBy(kv => kv.Value.Device).ThenBy(kv => kv.Value.DB).ToDictionary(kv => kv.Key, kv => kv.Value);
+				var sorted = variables.OrderBy(kv => kv.Value.Device).ThenBy(kv => kv.Value.DB).ToDictionary(kv => kv.Key, kv => kv.Value);
 				try
 				{
-					foreach (var kv in leastToFurthest)
+					foreach (var kv in sorted)
 					{
-						var variab = kv.Value;
+						var variable = kv.Value;
 						var device = kv.Value.Device;
 						if (!deviceAreas.ContainsKey(device))
 						{
@@ -453,9 +453,9 @@ namespace OBDAFEN.SiemensPlc
 							// device ended on.
 							defDb = -1;
 						}
-						var db_servAddr = deviceAreas[device].VarsPerDB;
-						int byteCount = variab.SizeInBytes("");
-						if (defDb != variab.DB)
+						var blocks = deviceAreas[device].VarsPerDB;
+						int byteCount = variable.SizeInBytes("");
+						if (defDb != variable.DB)
 						{
 							addr_upper = 0;
 							addr_low = (64 * 1024 - 1);
@@ -465,29 +465,29 @@ namespace OBDAFEN.SiemensPlc
 							case Variable.DataType.String:
 								// Strings reserve 2 extra bytes for the S7 string header. A string
 								// at 20 with Size 8 extends the block end to 30.
-								if (addr_upper < variab.StartAddr + variab.Size + 2) addr_upper = variab.StartAddr + variab.Size + 2;
-								if (addr_low > variab.StartAddr) addr_low = variab.StartAddr;
+								if (addr_upper < variable.StartAddr + variable.Size + 2) addr_upper = variable.StartAddr + variable.Size + 2;
+								if (addr_low > variable.StartAddr) addr_low = variable.StartAddr;
 								break;
 							default:
-								if (addr_upper < variab.StartAddr + byteCount) addr_upper = variab.StartAddr + byteCount;
-								if (addr_low > variab.StartAddr) addr_low = variab.StartAddr;
+								if (addr_upper < variable.StartAddr + byteCount) addr_upper = variable.StartAddr + byteCount;
+								if (addr_low > variable.StartAddr) addr_low = variable.StartAddr;
 								break;
 						}
-						if (defDb != variab.DB)
+						if (defDb != variable.DB)
 						{
 							// Length covers the lowest start address up to the highest end seen.
 							// Variables at 10 and 20 ending at 30 give Offset 10 and Length 20.
-							engin = new DataBlock(variab.DB) { Offset = addr_low, Length = addr_upper - addr_low };
-							engin.Variables2.Add(variab);
-							db_servAddr.Add(variab.DB, engin);
-							defDb = variab.DB;
+							block = new DataBlock(variable.DB) { Offset = addr_low, Length = addr_upper - addr_low };
+							block.Variables.Add(variable);
+							blocks.Add(variable.DB, block);
+							defDb = variable.DB;
 							continue;
 						}
 						else
 						{
-							engin.Offset = addr_low;
-							engin.Length = addr_upper - addr_low;
-							engin.Variables2.Add(variab);
+							block.Offset = addr_low;
+							block.Length = addr_upper - addr_low;
+							block.Variables.Add(variable);
 						}
 					}
 				}
@@ -542,28 +542,28 @@ namespace OBDAFEN.SiemensPlc
 			lock (deviceAreas)
 			{
 				S7.Net.VarType tp;
-				foreach (var db_PlcClInDbs in deviceAreas)
+				foreach (var area in deviceAreas)
 				{
-					var servAddr = db_PlcClInDbs.Value.VarsPerDB;
-					for (int i = 0; i < servAddr.Count; i++)
+					var blocks = area.Value.VarsPerDB;
+					for (int i = 0; i < blocks.Count; i++)
 					{
-						var AddNstart = servAddr.ElementAt(i).Value;
-						AddNstart.MinOffset = GetBlockInfo(AddNstart.ByteSize, AddNstart.Number);
-						if (AddNstart.MinOffset < 0)
-							AddNstart.MinOffset = int.MaxValue;
+						var block = blocks.ElementAt(i).Value;
+						block.DbSize = GetBlockInfo(block.BlockType, block.Number);
+						if (block.DbSize < 0)
+							block.DbSize = int.MaxValue;
 						int varIndex = 0;
-						while (varIndex < AddNstart.Variables2.Count)
+						while (varIndex < block.Variables.Count)
 						{
-							var varib = AddNstart.Variables2.ElementAt(varIndex);
-							TryMapVariableType(varib, out tp);
-							int addTailByteCount = plc.VarTypeToByteLength(tp, varib.Size, (int)varib.BitAddr);
-							// A variable is invalid when its end passes MinOffset. With MinOffset
+							var variable = block.Variables.ElementAt(varIndex);
+							TryMapVariableType(variable, out tp);
+							int byteCount = plc.VarTypeToByteLength(tp, variable.Size, variable.BitAddr);
+							// A variable is invalid when its end passes DbSize. With DbSize
 							// 100, StartAddr 98 and 4 bytes, the end is 102, which is invalid. A
-							// MinOffset of 0 keeps every variable valid.
-							if (AddNstart.MinOffset > 0 && ((varib.StartAddr + addTailByteCount) > AddNstart.MinOffset) )
-								varib.IsValid = false;
+							// DbSize of 0 keeps every variable valid.
+							if (block.DbSize > 0 && ((variable.StartAddr + byteCount) > block.DbSize) )
+								variable.IsValid = false;
 							else
-								varib.IsValid = true;
+								variable.IsValid = true;
 							varIndex++;
 						}
 					}

@@ -16,6 +16,8 @@ namespace Sharp7
             public string CodeDate, IntfDate, Author, Family, Header;
         }
 
+        public const int Block_DB = 0x41;
+
         public const int errTCPConnectionFailed = 0x00010000;
         public const int errTCPNotConnected = 0x00090000;
         public const int errCliAddressOutOfRange = 0x00900000;

@@ -153,11 +153,11 @@ public class S7Tests
         c.AddVariable("Memory", 0, 4, "Marker", Variable.DataType.Int16, 0, 1, "");
         H.Call(c, "RebuildDeviceGroups");
         Func<string, int, object> block = (device, db) => H.F<IDictionary>(H.F<IDictionary>(c, "deviceAreas")[device], "VarsPerDB")[db];
-        Assert.Equal((10, 30, 3), (H.F<int>(block("DataBlock", 1), "Offset"), H.F<int>(block("DataBlock", 1), "Length"), H.F<IList>(block("DataBlock", 1), "Variables2").Count));
+        Assert.Equal((10, 30, 3), (H.F<int>(block("DataBlock", 1), "Offset"), H.F<int>(block("DataBlock", 1), "Length"), H.F<IList>(block("DataBlock", 1), "Variables").Count));
         // Each DB and each device has a block of its own, from its own lowest start.
         Assert.Equal((40, 2), (H.F<int>(block("DataBlock", 2), "Offset"), H.F<int>(block("DataBlock", 2), "Length")));
         Assert.Equal((0, 1), (H.F<int>(block("Input", 0), "Offset"), H.F<int>(block("Input", 0), "Length")));
-        Assert.Equal((4, 2, "Marker"), (H.F<int>(block("Memory", 0), "Offset"), H.F<int>(block("Memory", 0), "Length"), H.F<IList<Variable>>(block("Memory", 0), "Variables2").Single().Name));
+        Assert.Equal((4, 2, "Marker"), (H.F<int>(block("Memory", 0), "Offset"), H.F<int>(block("Memory", 0), "Length"), H.F<IList<Variable>>(block("Memory", 0), "Variables").Single().Name));
     }
 
     [Fact]
