@@ -29,9 +29,9 @@ namespace PlcVariableEditor
         private System.Windows.Forms.Button cancelButton;
 
         /// <summary>
-        /// e selects the CPU type, which decides whether the DB column is locked for data blocks.
+        /// cpuType decides whether the DB column is locked for data blocks.
         /// </summary>
-        public VariableEditorForm(CpuType e, Dictionary<string, OBDAFEN.SiemensPlc.Variable> vars)
+        public VariableEditorForm(CpuType cpuType, Dictionary<string, OBDAFEN.SiemensPlc.Variable> vars)
         {
             dataTypeNames = Enum.GetNames(typeof(OBDAFEN.SiemensPlc.Variable.DataType));
             deviceEditor = new SourceGrid.Cells.Editors.ComboBox(typeof(string));
@@ -49,7 +49,7 @@ namespace PlcVariableEditor
             // Edits are made to a copy of the caller's variables, so a cancelled dialog leaves the
             // caller's instance as it was.
             variables = new Dictionary<string, OBDAFEN.SiemensPlc.Variable>(vars);
-            cpuType = e;
+            this.cpuType = cpuType;
 
             numericEditor.MinimumValue = 0;
             numericEditor.MaximumValue = 254;
@@ -66,7 +66,7 @@ namespace PlcVariableEditor
         /// <summary>
         /// Adds one grid row per variable after the header, in the dictionary's enumeration order.
         /// </summary>
-        private void OnFormLoad(object e, EventArgs o)
+        private void OnFormLoad(object sender, EventArgs e)
         {
             InitializeGridHeader();
             foreach (KeyValuePair<string, OBDAFEN.SiemensPlc.Variable> kvp in variables)
@@ -194,9 +194,9 @@ namespace PlcVariableEditor
             return Text;
         }
 
-        public void SetTitle(string e)
+        public void SetTitle(string title)
         {
-            Text = e;
+            Text = title;
         }
 
         public bool IsDirty()
@@ -206,12 +206,12 @@ namespace PlcVariableEditor
             return Text.EndsWith("*");
         }
 
-        public void SetDirty(bool e)
+        public void SetDirty(bool dirty)
         {
             // Both checks make SetDirty idempotent: the '*' is never doubled or removed twice.
-            if (!Text.EndsWith("*") && e)
+            if (!Text.EndsWith("*") && dirty)
                 Text = Text + "*";
-            if (Text.EndsWith("*") && !e)
+            if (Text.EndsWith("*") && !dirty)
                 Text = Text.Remove(Text.Length - 1);
         }
 
@@ -220,7 +220,7 @@ namespace PlcVariableEditor
             return variables;
         }
 
-        private void AddRowButtonClick(object e, EventArgs o)
+        private void AddRowButtonClick(object sender, EventArgs e)
         {
             int row = grid.RowsCount;
             grid.Rows.Insert(row);
@@ -240,7 +240,7 @@ namespace PlcVariableEditor
             grid.Selection.FocusRow(row);
         }
 
-        private void RemoveRowButtonClick(object e, EventArgs o)
+        private void RemoveRowButtonClick(object sender, EventArgs e)
         {
             int[] rowidx = grid.Selection.GetSelectionRegion().GetRowsIndex();
             SourceGrid.RowInfo[] rows = new SourceGrid.RowInfo[rowidx.Length];
@@ -282,7 +282,7 @@ namespace PlcVariableEditor
             SetDirty(true);
         }
 
-        private void SaveButtonClick(object e, EventArgs o)
+        private void SaveButtonClick(object sender, EventArgs e)
         {
             variables.Clear();
             int row = 1;
@@ -333,19 +333,19 @@ namespace PlcVariableEditor
             this.Close();
         }
 
-        private void CancelButtonClick(object e, EventArgs o)
+        private void CancelButtonClick(object sender, EventArgs e)
         {
             this.DialogResult = DialogResult.Cancel;
             this.Close();
         }
 
-        protected override void Dispose(bool e)
+        protected override void Dispose(bool disposing)
         {
-            if (e && components != null)
+            if (disposing && components != null)
             {
                 components.Dispose();
             }
-            base.Dispose(e);
+            base.Dispose(disposing);
         }
 
         private void InitializeComponent()
@@ -457,22 +457,22 @@ namespace PlcVariableEditor
             this.ResumeLayout(false);
         }
 
-        private void NumericEditorKeyPress(object e, System.Windows.Forms.KeyPressEventArgs o)
+        private void NumericEditorKeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e)
         {
             string text = numericEditor.Control.Text;
-            bool isNumber = Char.IsNumber(o.KeyChar);
+            bool isNumber = Char.IsNumber(e.KeyChar);
             if (isNumber)
-                isNumber = Convert.ToInt16(text + o.KeyChar.ToString()) < 255;
+                isNumber = Convert.ToInt16(text + e.KeyChar.ToString()) < 255;
             // Backspace is always let through. Every other non-digit key is swallowed.
-            o.Handled = !(o.KeyChar == (char)System.Windows.Forms.Keys.Back | isNumber);
+            e.Handled = !(e.KeyChar == (char)System.Windows.Forms.Keys.Back | isNumber);
         }
 
         internal class GridChangeController : ControllerBase
         {
             private VariableEditorForm form;
-            public GridChangeController(VariableEditorForm e)
+            public GridChangeController(VariableEditorForm form)
             {
-                form = e;
+                this.form = form;
             }
 
             public override void OnValueChanged(SourceGrid.CellContext e, System.EventArgs o)
