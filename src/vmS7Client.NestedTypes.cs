@@ -182,8 +182,7 @@ namespace OBDAFEN.SiemensPlc
         Boolean IsSelectedCpuType(KeyValuePair<string, CpuType> x)
         {
             // Predicate matching a name-to-CpuType pair against the currently selected cpuType.
-            var x2 = x;
-            return x2.Value == cpuType;
+            return x.Value == cpuType;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -222,8 +221,7 @@ namespace OBDAFEN.SiemensPlc
         Boolean IsCpuTypeMatch(KeyValuePair<string, CpuType> x)
         {
             // Same test as IsSelectedCpuType: the pair's CpuType must equal cpuType.
-            var x2 = x;
-            return x2.Value == cpuType;
+            return x.Value == cpuType;
         }
         #endregion
 
@@ -232,8 +230,7 @@ namespace OBDAFEN.SiemensPlc
         Boolean HasSelectedCpuType(KeyValuePair<string, CpuType> x)
         {
             // Same test as IsSelectedCpuType: the pair's CpuType must equal cpuType.
-            var x2 = x;
-            return x2.Value == cpuType;
+            return x.Value == cpuType;
         }
         #endregion
 

@@ -59,7 +59,7 @@ namespace OBDAFEN.SiemensPlc
         {
             // This finds the display name mapped to cpuType. SingleOrDefault gives null when no
             // entry matches and throws when two names share the type.
-            cpuComboBox.Text = System.Linq.Enumerable.SingleOrDefault<string>(System.Linq.Enumerable.Select<System.Collections.Generic.KeyValuePair<string, S7.Net.CpuType>, string>(System.Linq.Enumerable.Where<System.Collections.Generic.KeyValuePair<string, S7.Net.CpuType>>(CpuTypes, item => item.Value == cpuType), item => item.Key));
+            cpuComboBox.Text = CpuTypes.Where(item => item.Value == cpuType).Select(item => item.Key).SingleOrDefault();
             ipTextBox.Text = ipAddress;
             rackBox.Text = rack.ToString();
             slotBox.Text = slot.ToString();

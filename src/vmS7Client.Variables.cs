@@ -208,7 +208,6 @@ namespace OBDAFEN.SiemensPlc
 						this.ErrMsg = "can not find variable name: " + strVarName;
 						return "";
 					}
-					string[] names = fst.Split('@');
 
 					if (variables.ContainsKey(fst))
 						ret = variables[fst].Value;
@@ -302,7 +301,7 @@ namespace OBDAFEN.SiemensPlc
 				floatHost = dockExtender.Attach(variableGrid, variableGrid, null);
 				floatHost.DockOnInside = false;
 				floatHost.DockOnHostOnly = true;
-				(variableGrid).Text = Name;
+				variableGrid.Text = Name;
 				#endregion
 			}
 			catch (Exception ex)
@@ -516,7 +515,7 @@ namespace OBDAFEN.SiemensPlc
 			// A fresh client is created on every connect. The method returns true only when
 			// ConnectTo returns 0.
 			this.s7Client = new Sharp7.S7Client();
-			int ret = this.s7Client.ConnectTo(this.ipAddress, (int)this.rack, (int)this.slot);
+			int ret = this.s7Client.ConnectTo(this.ipAddress, this.rack, this.slot);
 			ReportError(ret);
 			return ret == 0;
 		}

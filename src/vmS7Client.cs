@@ -108,8 +108,7 @@ namespace OBDAFEN.SiemensPlc {
 				return showVariableContent;
 			}
 			set {
-				bool newValue = value;
-				showVariableContent = newValue;
+				showVariableContent = value;
 				// The field is stored first and the check box is updated later on the UI thread;
 				// before the handle exists only the field changes, because BeginInvoke needs a
 				// handle.
@@ -162,8 +161,7 @@ namespace OBDAFEN.SiemensPlc {
 				return ipAddress;
 			}
 			set {
-				string newValue = value;
-				ipAddress = newValue;
+				ipAddress = value;
 				if (IsHandleCreated) this.BeginInvoke(new Action(() => { this.ipTextBox.Text = this.ipAddress; }));
 			}
 		}
@@ -175,8 +173,7 @@ namespace OBDAFEN.SiemensPlc {
 				return rack;
 			}
 			set {
-				System.Int16 newValue = value;
-				rack = newValue;
+				rack = value;
 				if (IsHandleCreated) this.BeginInvoke(new Action(() => { this.rackBox.Text = this.rack.ToString(); }));
 			}
 		}
@@ -188,8 +185,7 @@ namespace OBDAFEN.SiemensPlc {
 				return slot;
 			}
 			set {
-				System.Int16 newValue = value;
-				slot = newValue;
+				slot = value;
 				if (IsHandleCreated) this.BeginInvoke(new Action(() => { this.slotBox.Text = this.slot.ToString(); }));
 			}
 		}
@@ -201,8 +197,7 @@ namespace OBDAFEN.SiemensPlc {
 				return pollCycleMs;
 			}
 			set {
-				System.Int32 newValue = value;
-				pollCycleMs = newValue;
+				pollCycleMs = value;
 				// Values below 20 ms are stored as 20, so setting 5 makes both the getter and the
 				// text box show 20.
 				if ( pollCycleMs < 20 )  pollCycleMs = 20 ;
@@ -228,8 +223,7 @@ namespace OBDAFEN.SiemensPlc {
 				return showContentsInHex;
 			}
 			set {
-				bool newValue = value;
-				showContentsInHex = newValue;
+				showContentsInHex = value;
 				if ( IsHandleCreated ) {
 					this.BeginInvoke ( new Action ( () => { this.hexCheckBox.Checked = this.showContentsInHex; } ) ) ; 
 				}
@@ -243,8 +237,7 @@ namespace OBDAFEN.SiemensPlc {
 				return saveToLogFile;
 			}
 			set {
-				bool newValue = value;
-				saveToLogFile = newValue;
+				saveToLogFile = value;
 				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.logToFileCheck.Checked = this.saveToLogFile; } ) ) ; 
 			}
 		}
@@ -256,8 +249,7 @@ namespace OBDAFEN.SiemensPlc {
 				return enableLog;
 			}
 			set {
-				bool newValue = value;
-				enableLog = newValue;
+				enableLog = value;
 				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.enableLogCheck.Checked = this.enableLog; } ) ) ; 
 			}
 		}
@@ -269,8 +261,7 @@ namespace OBDAFEN.SiemensPlc {
 				return logFilePath;
 			}
 			set {
-				string newValue = value;
-				logFilePath = newValue;
+				logFilePath = value;
 				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.logFolderBox.Text = this.logFilePath; } ) ) ; 
 			}
 		}
@@ -282,8 +273,7 @@ namespace OBDAFEN.SiemensPlc {
 				return maxLogShownLines;
 			}
 			set {
-				int newValue = value;
-				maxLogShownLines = newValue;
+				maxLogShownLines = value;
 				if ( IsHandleCreated ) this.BeginInvoke ( new Action ( () => { this.maxLogLinesBox.Text = this.maxLogShownLines.ToString ( ) ; } ) ) ; 
 			}
 		}
