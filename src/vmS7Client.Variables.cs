@@ -431,7 +431,7 @@ namespace OBDAFEN.SiemensPlc
 			int defDb = -1;
 			// This starts at the top of a 16-bit address space, so the first StartAddr seen in a
 			// block becomes its lower bound.
-			int addr_low = (64 * 1024 - 1);
+			int addr_low = ushort.MaxValue;
 			int addr_upper = 0;
 			lock (deviceAreas)
 			{
@@ -457,7 +457,7 @@ namespace OBDAFEN.SiemensPlc
 						if (defDb != variable.DB)
 						{
 							addr_upper = 0;
-							addr_low = (64 * 1024 - 1);
+							addr_low = ushort.MaxValue;
 						}
 						switch (kv.Value.Type)
 						{
