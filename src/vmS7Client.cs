@@ -81,7 +81,7 @@ namespace OBDAFEN.SiemensPlc {
 		private TabControl mainTabs;
 		private TabPage indicatorTab;
 		private CheckBox repeatPingCheckBox;
-		private Button connectButton;
+		private Button pingButton;
 		private PictureBox statusLamp;
 		private Button actionButton;
 		private TabPage logTab;
@@ -134,7 +134,7 @@ namespace OBDAFEN.SiemensPlc {
 		System.Windows.Forms.Label intervalLabel;
 		System.Windows.Forms.CheckBox logToFileCheck;
 		System.Windows.Forms.GroupBox pingGroup;
-		System.Windows.Forms.Button browseButton;
+		System.Windows.Forms.Button editVariablesButton;
 		System.Windows.Forms.TextBox cycleTimeBox;
 		System.Windows.Forms.Label pingTimeoutLabel;
 		System.Windows.Forms.CheckBox autoRecoverCheck;
