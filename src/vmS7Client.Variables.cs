@@ -412,15 +412,15 @@ namespace OBDAFEN.SiemensPlc
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		void RemoveVariableRows()
 		{
-			RowRemover refresher = new RowRemover();
-			refresher.Owner = this;
-			refresher.cnt = this.variableGrid.RowsCount;
+			RowRemover remover = new RowRemover();
+			remover.Owner = this;
+			remover.cnt = this.variableGrid.RowsCount;
 			// A count of 1 means only the header row is left.
-			if (refresher.cnt == 1) return;
+			if (remover.cnt == 1) return;
 			// The row removal is marshalled to the UI thread, and skipped until a window handle
 			// exists.
 			if (this.IsHandleCreated)
-				this.BeginInvoke(new Action(refresher.RemoveExtraRows));
+				this.BeginInvoke(new Action(remover.RemoveExtraRows));
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
